@@ -682,7 +682,7 @@ namespace EnhancedBots
             if (stance == Stance.Retreat) { Retreat(); return; }
             if (stance == Stance.Vulture) { Vulture(); return; }
             if (AnswerRead()) return;
-            if ((me.HasGun && !held.Melee) || (me.Weapon != null && (held.IsGun || held.Use != WeaponInfo.Usage.OneHand))) Ranged();
+            if ((me.HasGun && !held.Melee) || (me.Weapon != null && (held.IsGun || held.Use != WeaponInfo.Usage.Normal))) Ranged();
             else Melee();
         }
     }

@@ -1094,7 +1094,7 @@ namespace EnhancedBots
 
         private void TryAltFire(Fighter t, float dist, bool los)
         {
-            if (!held.AltFire || skill.AltFire <= 0f || me.Weapon == null || held.Use != WeaponUse.Normal)
+            if (!held.AltFire || skill.AltFire <= 0f || me.Weapon == null || held.Use != WeaponInfo.Usage.Normal)
             {
                 return;
             }

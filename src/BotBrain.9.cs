@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
 using HarmonyLib;
-using WeaponMod;
-using WeaponMod.Actions;
 
 namespace EnhancedBots
 {
@@ -845,7 +843,7 @@ namespace EnhancedBots
                 return false;
             }
             if (Time.time < showtimeOffUntil || !me.HasGun || me.Bullets <= 0 || w.Melee || w.Charged
-                || w.Use != ActionUse.Shoot || w.MaxRange < ShowtimeRange + 2f)
+                || w.Use != WeaponInfo.Usage.Normal || w.MaxRange < ShowtimeRange + 2f)
             {
                 return false;
             }

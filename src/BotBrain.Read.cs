@@ -1,5 +1,4 @@
 using UnityEngine;
-using WeaponFramework.API;
 
 namespace EnhancedBots
 {
@@ -166,7 +165,7 @@ namespace EnhancedBots
             // 5.
             var prey = skill.Tas && dist < 12f && t.Fight.counter > 5f && Time.time - readSeenAt > 5f;
             // When several apply, camping wins over running, and running wins over stalling.
-            var now = camping ? Read.Camping : opened ? Read.Running : prey ? Read.Staller : Read.None;
+            var now = camping ? Read.Camping : opened ? Read.Running : prey ? Read.Stalling : Read.None;
             if (now != read && now != Read.None && TasHitLog.On)
                 Plugin.Log.LogInfo("[read] " + dev.Name + " reads P" + (t.Slot + 1) + " as " + now + " (d " + dist.ToString("0.0") + ")");
             read = now;

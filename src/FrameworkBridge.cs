@@ -18,7 +18,7 @@ namespace EnhancedBots
             // A negative index returns facts with Known left false.
             if (index < 0) return f;
 
-            WeaponInfo w = WeaponRegistry.GetByIndex(index);
+            WeaponFramework.WeaponInfo w = WeaponRegistry.GetByIndex(index);
             if (w == null) return f;
             f.Known = true;
             f.Category = w.Category ?? "";

@@ -21,7 +21,7 @@ namespace EnhancedBots
         /// <summary>
         /// Any Kit other than Stock marks a weapon scored from an Arsenal definition.
         /// </summary>
-        public bool IsArsenal { get { return Kit != ArsenalKit.Stock; } }
+        public bool IsArsenal { get { return Kit != ArsenalKit.None; } }
         private void SetRange(float min, float best, float max)
         {
             kitMin = min; kitBest = best; kitMax = max;
@@ -421,7 +421,7 @@ namespace EnhancedBots
             if (AltFire) f += " alt";
             if (CustomAttack) f += " custom";
             if (Use != Usage.Normal) f += " " + Use;
-            if (Kit != ArsenalKit.Stock) f += " kit=" + Kit;
+            if (Kit != ArsenalKit.None) f += " kit=" + Kit;
             return f;
         }
 

@@ -385,7 +385,7 @@ namespace EnhancedBots {
                             float h = q.y + 1.7f;
                             // The jump path goes over a point 1.7 above the higher deck, so the
                             // headroom at both ends is tested.
-                            var from = new Vector3(0, h, p.z), to = new Vector3(0, h, q.z);
+                            Vector3 from = new Vector3(0, h, p.z), to = new Vector3(0, h, q.z);
                             if (LineClear(p + up * 0.8f, from) && LineClear(from, to) && LineClear(to, q + up * 0.8f)
                                 && LegClear(p + up * 0.8f, from) && LegClear(from, to) && LegClear(to, q + up * 0.8f)) {
                                 bool big = rise > MaxJump;
