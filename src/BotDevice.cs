@@ -54,6 +54,13 @@ namespace EnhancedBots
         private static int created;
         private ulong appliedTick;
 
+        public BotDevice()
+        {
+            Number = ++created;
+            Name = "Bot " + Number;
+            foreach (InputControlType t in Used) AddControl(t, t.ToString());
+        }
+
         public bool AppliedThisTick(ulong tick) { return appliedTick == tick; }
         public readonly int Number;
         public Skill Skill;

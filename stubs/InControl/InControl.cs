@@ -91,7 +91,7 @@ namespace InControl
     {
         private readonly InputControl[] byTarget = new InputControl[Enum.GetValues(typeof(InputControlType)).Length];
         private readonly List<InputControl> controls = new List<InputControl>();
-        public string Name = "";
+        public string Name { get; protected set; } = "";
         public bool IsAttached { get; internal set; }
         public ReadOnlyCollection<InputControl> Controls => controls.AsReadOnly();
         public TwoAxisInputControl LeftStick { get; } = new TwoAxisInputControl();
@@ -101,7 +101,7 @@ namespace InControl
         public InputDevice() { }
         public InputDevice(string name) { Name = name; }
 
-        public InputControl AddControl(InputControlType target)
+        public InputControl AddControl(InputControlType target, string handle)
         {
             InputControl c = new InputControl(target);
             byTarget[(int)target] = c;
