@@ -202,7 +202,22 @@ namespace EnhancedBots
 
         bool BladeDodge(Fighter from, float due)
         {
-            return false;
+            if (from.Weapon == null) return false;
+            // The blade tip is treated as 0.9 beyond its listed range, as in BladeSpacing.
+            float tipReach = WeaponInfo.Of(from.Weapon).MaxRange + 0.9f;
+            float d = Flat(from.Pos, me.Pos);
+            float away = Mathf.Sign(me.Pos.z - from.Pos.z);
+            // Already past the tip: hold still rather than walk into the swing.
+            if (d > tipReach) { guardHold = true; guardMode = "hold off the blade"; return true; }
+            // A step back out of reach, when it can be made at 9 units per second before the swing
+            // lands, and only onto safe ground.
+            if ((tipReach - d) / 9f <= due && World.SafeGround(me.Pos + new Vector3(0f, .5f, away * 1.5f), 6f))
+            { hasGoal = false; wantMove = away; guardMode = "step from the blade"; return true; }
+            // No step in time: duck under the swing while standing.
+            if (!me.Grounded) return false;
+            guardDuck = true;
+            guardMode = "duck the blade";
+            return true;
         }
 
         bool BladeSpacing(Fighter t, float d, float reach, bool canSwing)

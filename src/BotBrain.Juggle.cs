@@ -327,7 +327,7 @@ namespace EnhancedBots
             bool gotcha = Mathf.Min(dN, dTorso) < 0.9f && cp.y > ourTorso.y - 0.8f;
 
             // Turn toward the body, but no more than 35 degrees off the wanted push.
-            Vector3 want = gotcha ? aim : Vector3.RotateTowards(rel.normalized, aim.normalized, 35f * Mathf.Deg2Rad, 0f);
+            Vector3 want = gotcha ? aim : Vector3.RotateTowards(aim.normalized, rel.normalized, 35f * Mathf.Deg2Rad, 0f);
             Aim(want);
             // The non-short-circuit | still gives a plain boolean or.
             bool lined = gap < JuggleCone | gotcha;

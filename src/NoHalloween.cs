@@ -27,11 +27,5 @@ namespace EnhancedBots
             // Harmony passes the argument by ref, so GetRandomLevel sees the extended copy.
             blacklistArg = filtered;
         }
-
-        private static void Postfix(SingleMapUI __result)
-        {
-            if (__result != null && !MatchmakingHandler.IsNetworkMatch)
-                Plugin.Log.LogInfo("Next map: " + __result.MapIndex);
-        }
     }
 }

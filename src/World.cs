@@ -76,6 +76,7 @@ namespace EnhancedBots {
                     // measured afresh.
                     if (!byController.TryGetValue(p, out Fighter f) || f.Torso == null) { f = Fighter.Make(p); byController[p] = f; }
                     if (f.Brain == null) f.Brain = p.GetComponent<BotBrain>();
+                    f.NoteHead();
                     Fighters.Add(f);
                 }
             // Past 16 controllers the map is cleared, and fighters are then remade on the
