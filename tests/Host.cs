@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using EnhancedBots;
+using InControl;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The plug-in is loaded once per run, as the loader does, with the testers' logs on; each test gets a fresh scene.
+static class Host
+{
+    public static readonly List<string> Log = new List<string>();
+    public static Plugin Plugin;
+
+    static Host()
+    {
+        Environment.SetEnvironmentVariable("ENHANCEDBOTS_DEBUG", "1");
+        Environment.SetEnvironmentVariable("ENHANCEDBOTS_PERF", "1");
+        ManualLogSource.LogEvent += (level, source, line) => { lock (Log) Log.Add(level + ": " + line); };
+        SceneManager.Builder = HostScene.Build;
+        HostScene.Build("Fight");
+        Plugin = (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly).Single();
+        EngineLoop.Step();
+    }
+
+    // A fresh local scene: no bots, no players, the fight on unless the menu is asked for.
+    public static void Fresh(bool menu = false)
+    {
+        BotManager.Bots.Clear();
+        EngineLoop.Reset();
+        MatchmakingHandler.IsNetworkMatch = false;
+        PauseManager.isPaused = false;
+        GameManager.stillInMenu = menu;
+        GameManager.inFight = !menu;
+        HostScene.Build(menu ? "Menu" : "Fight");
+        EngineLoop.Step();
+        Log.Clear();
+    }
+
+    public static bool Logged(string part) { lock (Log) return Log.Any(l => l.Contains(part)); }
+
+    // A human who joins by pressing jump on a gamepad.
+    public static InputDevice Human(string name = "Gamepad")
+    {
+        InputDevice d = HostScene.Gamepad(name);
+        HostScene.Press(d, InputControlType.Action1);
+        EngineLoop.Step();
+        return d;
+    }
+
+    public static void Key(KeyCode k, float seconds = 0.5f)
+    {
+        EngineLoop.PressKey(k);
+        EngineLoop.Run(seconds);
+    }
+
+    public static Controller PlayerOf(InputDevice d) => BotManager.PlayerFor(ControllerHandler.Instance, d);
+}
