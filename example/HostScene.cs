@@ -1,6 +1,8 @@
-// The game's part, as a host stand-in: the scene that the game would load, built in code.
+// The game's part, as a host stand-in: the scene and the screens that the game would load, built in code.
 using InControl;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class HostScene
 {
@@ -14,6 +16,52 @@ public static class HostScene
         Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(2, 1, 30));
         Box("PlatformLeft", new Vector3(0, 3, -6), new Vector3(2, 0.5f, 5));
         Box("PlatformRight", new Vector3(0, 3, 6), new Vector3(2, 0.5f, 5));
+    }
+
+    // A 1920x1080 canvas, as the game's screens have.
+    public static RectTransform Canvas(string name)
+    {
+        GameObject g = new GameObject(name, typeof(RectTransform));
+        g.AddComponent<Canvas>();
+        RectTransform rt = (RectTransform)g.transform;
+        rt.sizeDelta = new Vector2(1920, 1080);
+        return rt;
+    }
+
+    public static T Ui<T>(string name, Transform parent) where T : Component
+    {
+        GameObject g = new GameObject(name, typeof(RectTransform));
+        g.transform.SetParent(parent, false);
+        return g.GetComponent<T>() ?? g.AddComponent<T>();
+    }
+
+    // The local game screen, with its "Every button" hint.
+    public static TMP_Text LocalGameScreen()
+    {
+        TextMeshProUGUI hint = Ui<TextMeshProUGUI>("JoinHint", Canvas("LocalGame"));
+        hint.text = "Press every button to join";
+        hint.fontSize = 60f;
+        return hint;
+    }
+
+    // The pause menu: menu, the main buttons' mask with its animation, "Buttons", and the buttons.
+    public static PauseManager PauseMenu()
+    {
+        RectTransform menu = Ui<RectTransform>("Menu", Canvas("PauseCanvas"));
+        menu.anchorMin = Vector2.zero;
+        menu.anchorMax = Vector2.one;
+        menu.sizeDelta = Vector2.zero;
+        CodeStateAnimation mask = Ui<CodeStateAnimation>("Mask", menu);
+        RectTransform buttons = Ui<RectTransform>("Buttons", mask.transform);
+        foreach (string name in new[] { "Resume", "Options", "Quit" })
+        {
+            Button b = Ui<Button>(name, buttons);
+            b.navigation = new Navigation { mode = Navigation.Mode.Explicit };
+            Ui<TextMeshProUGUI>("Label", b.transform).text = name.ToUpperInvariant();
+        }
+        PauseManager pm = new GameObject("PauseManager").AddComponent<PauseManager>();
+        pm.pauseAnim = mask;
+        return pm;
     }
 
     public static GameObject Box(string name, Vector3 at, Vector3 size)

@@ -62,6 +62,7 @@ public class MapSelectionHandler : MonoBehaviour
     }
 }
 
+// Raises the main buttons while the game is paused.
 public class PauseManager : MonoBehaviour
 {
     public static bool isPaused;
@@ -69,19 +70,28 @@ public class PauseManager : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start() { }
+
+    void Update() { if (pauseAnim != null) pauseAnim.state1 = !isPaused; }
 }
 
 public class CodeAnimation : MonoBehaviour { }
 
-// Moves its RectTransform's y between the rest position and rest + curve2(1) × multiplier2.
+// Moves its RectTransform's y from the rest position (state1) to rest + curve2 × multiplier2 over 0.25 s.
 public class CodeStateAnimation : CodeAnimation
 {
     public AnimationCurve curve2 = AnimationCurve.Linear(0, 0, 1, 1);
     public float multiplier2 = 400f;
-    public bool state1;
-    private float baseY;
+    public bool state1 = true;
+    private float baseY, t;
 
     void Awake() { baseY = ((RectTransform)transform).anchoredPosition.y; }
+
+    void Update()
+    {
+        t = Mathf.Clamp01(t + (state1 ? -Time.unscaledDeltaTime : Time.unscaledDeltaTime) / 0.25f);
+        RectTransform rt = (RectTransform)transform;
+        rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, baseY + curve2.Evaluate(t) * multiplier2);
+    }
 }
 
 public class OnlineRoom : MonoBehaviour
