@@ -11,11 +11,39 @@ public static class HostScene
     {
         new GameObject("InControl").AddComponent<InControlManager>();
         new GameObject("GameManager").AddComponent<GameManager>();
-        new GameObject("ControllerHandler").AddComponent<ControllerHandler>().spawnPoints =
-            new[] { new Vector3(0, 0, -6), new Vector3(0, 0, 6), new Vector3(0, 0, -2), new Vector3(0, 0, 2) };
+        ControllerHandler ch = new GameObject("ControllerHandler").AddComponent<ControllerHandler>();
+        ch.spawnPoints = new[] { new Vector3(0, 0, -6), new Vector3(0, 0, 6), new Vector3(0, 0, -2), new Vector3(0, 0, 2) };
+        ch.weaponSet = WeaponSet();
         Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(2, 1, 30));
-        Box("PlatformLeft", new Vector3(0, 3, -6), new Vector3(2, 0.5f, 5));
-        Box("PlatformRight", new Vector3(0, 3, 6), new Vector3(2, 0.5f, 5));
+        Box("PlatformLeft", new Vector3(0, 1, -6), new Vector3(2, 0.5f, 5));
+        Box("PlatformRight", new Vector3(0, 1, 6), new Vector3(2, 0.5f, 5));
+    }
+
+    // The game's weapons in slot order: a pistol and a sword, held by nobody until picked up.
+    public static GameObject WeaponSet()
+    {
+        GameObject set = new GameObject("Weapons");
+        set.AddComponent<Weapons>();
+        Weapon pistol = Weapon("Pistol", set.transform);
+        pistol.isGun = true;
+        pistol.cd = 0.25f;
+        pistol.startBullets = 8;
+        // The bullet is a prefab: it waits, inactive, to be copied.
+        pistol.projectile = new GameObject("Bullet");
+        pistol.projectile.SetActive(false);
+        pistol.projectile.AddComponent<RayCastForward>().speed = 60f;
+        pistol.projectile.AddComponent<ProjectileCollision>().damage = 20f;
+        Weapon("Sword", set.transform).cd = 0.5f;
+        set.SetActive(false);
+        return set;
+    }
+
+    static Weapon Weapon(string name, Transform set)
+    {
+        GameObject g = new GameObject(name);
+        g.transform.SetParent(set, false);
+        g.SetActive(false);
+        return g.AddComponent<Weapon>();
     }
 
     // A 1920x1080 canvas, as the game's screens have.

@@ -60,4 +60,25 @@ static class Host
     }
 
     public static Controller PlayerOf(InputDevice d) => BotManager.PlayerFor(ControllerHandler.Instance, d);
+
+    // Runs frames until the condition holds, for at most the given time; each frame may first do the host's part.
+    public static bool Within(float seconds, Func<bool> condition, Action eachFrame = null)
+    {
+        for (float t = 0; t < seconds; t += 1f / 60f)
+        {
+            eachFrame?.Invoke();
+            EngineLoop.Step();
+            if (condition()) return true;
+        }
+        return false;
+    }
+
+    // A human on the floor at z = -6, and a bot of the key's skill seated at z = 6.
+    public static (InputDevice human, BotDevice bot) Duel(KeyCode key)
+    {
+        Fresh();
+        InputDevice human = Human();
+        Key(key, 0.1f);
+        return (human, BotManager.Bots.Last());
+    }
 }

@@ -50,6 +50,8 @@ public class ControllerHandler : MonoBehaviour
     public List<Controller> players = new List<Controller>();
     // Where each slot's body appears.
     public Vector3[] spawnPoints = { new Vector3(0, 1, -6), new Vector3(0, 1, 6), new Vector3(0, 1, -2), new Vector3(0, 1, 2) };
+    // The game's weapon list: a "Weapons" object whose children are the weapons, in slot order; every body gets a copy.
+    public GameObject weaponSet;
 
     void Awake() { Instance = this; }
 
@@ -78,7 +80,7 @@ public class ControllerHandler : MonoBehaviour
         int slot = 0;
         while (players.Exists(p => p.playerID == slot)) slot++;
         if (slot >= 4) return null;
-        Controller c = PlayerBody.Build(slot, spawnPoints[slot]);
+        Controller c = PlayerBody.Build(slot, spawnPoints[slot], weaponSet);
         c.PlayerActions = CharacterActions.CreateWithController(inputDevice);
         players.Add(c);
         return c;
@@ -92,14 +94,23 @@ public class Controller : MonoBehaviour
     public Controller damager;
     public bool canFly;
 
+    // The aim and the held weapon follow the device's right stick: its x runs against the world's z.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { }
+    void Update()
+    {
+        Vector2 stick = PlayerActions?.Device == null ? Vector2.zero : PlayerActions.Device.RightStick.Value;
+        if (stick.sqrMagnitude < 0.01f) return;
+        Quaternion aim = Quaternion.LookRotation(new Vector3(0, stick.y, -stick.x));
+        GetComponentInChildren<AimTarget>().transform.rotation = aim;
+        Weapon held = GetComponent<Fighting>().weapon;
+        if (held != null) held.transform.rotation = aim;
+    }
 }
 
 public static class PlayerBody
 {
     // A body as the game makes it: the root with the player's components, and the parts as children.
-    public static Controller Build(int slot, Vector3 at)
+    public static Controller Build(int slot, Vector3 at, GameObject weaponSet)
     {
         GameObject root = new GameObject("Player" + (slot + 1));
         root.transform.position = at;
@@ -117,9 +128,11 @@ public static class PlayerBody
         aim.transform.SetParent(torso.transform, false);
         aim.transform.localPosition = new Vector3(0, 0, 1);
         aim.AddComponent<AimTarget>();
-        GameObject weapons = new GameObject("Weapons");
+        GameObject weapons = weaponSet != null ? Object.Instantiate(weaponSet, root.transform) : new GameObject("Weapons");
         weapons.transform.SetParent(root.transform, false);
-        weapons.AddComponent<Weapons>();
+        if (weapons.GetComponent<Weapons>() == null) weapons.AddComponent<Weapons>();
+        weapons.SetActive(true);
+        weapons.transform.localPosition = new Vector3(0, 1.4f, 0);
         return c;
     }
 
@@ -178,6 +191,15 @@ public class Fighting : MonoBehaviour
     public List<Controller> attackedTargets = new List<Controller>();
     private int bulletsLeft;
     private float punchCD;
+
+    // Takes the weapon of this slot from the body's weapon list, loaded.
+    public void PickUpWeapon(int id)
+    {
+        if (weapon != null) weapon.gameObject.SetActive(false);
+        weapon = GetComponentInChildren<Weapons>(true).transform.GetChild(id).GetComponent<Weapon>();
+        weapon.gameObject.SetActive(true);
+        bulletsLeft = weapon.startBullets;
+    }
 
     void Update() { counter += Time.deltaTime; sincePunch += Time.deltaTime; }
 }
