@@ -15,8 +15,8 @@ public static class HostScene
         ch.spawnPoints = new[] { new Vector3(0, 0, -6), new Vector3(0, 0, 6), new Vector3(0, 0, -2), new Vector3(0, 0, 2) };
         ch.weaponSet = WeaponSet();
         Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(2, 1, 30));
-        Box("PlatformLeft", new Vector3(0, 1, -6), new Vector3(2, 0.5f, 5));
-        Box("PlatformRight", new Vector3(0, 1, 6), new Vector3(2, 0.5f, 5));
+        Box("PlatformLeft", new Vector3(0, 1, -10), new Vector3(2, 0.5f, 5));
+        Box("PlatformRight", new Vector3(0, 1, 10), new Vector3(2, 0.5f, 5));
     }
 
     // The game's weapons in slot order: a pistol and a sword, held by nobody until picked up.

@@ -16,7 +16,8 @@ public class FightTests
     {
         Host.Duel(KeyCode.F8);
         HostScene.Box("Step", new Vector3(0, 2.5f, 0), new Vector3(2, 0.5f, 2));
-        Assert.True(Host.Within(5f, () => Host.Log.Any(l => Regex.IsMatch(l, @"Route graph: [1-9]\d* spots, [1-9]\d* links"))));
+        Assert.True(Host.Within(5f, () => World.NavSpots.Any(s => Mathf.Abs(s.Pos.y - 2.75f) < 0.01f)));
+        Assert.Contains(Host.Log, l => Regex.IsMatch(l, @"Route graph: [1-9]\d* spots, [1-9]\d* links"));
         // Spots stand on the floor, on the platforms and on the step, and a jump links the floor to the step.
         Assert.Contains(World.NavSpots, s => Mathf.Abs(s.Pos.y - 1.25f) < 0.01f && s.Pos.z < -4f);
         int step = System.Array.FindIndex(World.NavSpots, s => Mathf.Abs(s.Pos.y - 2.75f) < 0.01f);
@@ -119,7 +120,7 @@ public class FightTests
         var (human, bot) = Host.Duel(KeyCode.F8);
         // Lava too wide to jump lies between the bot and the human.
         HostScene.Box("Lava", new Vector3(0, 0.1f, 0.5f), new Vector3(2, 0.4f, 11)).tag = "Kill";
-        Body(human).transform.position = new Vector3(0, 0, -10);
+        Body(human).transform.position = new Vector3(0, 0, -14);
         Body(bot).transform.position = new Vector3(0, 0, 6.6f);
         // The hazards are scanned every 0.1 s.
         EngineLoop.Run(0.2f);
