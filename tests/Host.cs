@@ -25,6 +25,9 @@ static class Host
         SceneManager.Builder = HostScene.Build;
         HostScene.Build("Fight");
         Plugin = (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly).Single();
+        // The other plug-ins that Enhanced Bots talks to, loaded beside it.
+        Chainloader.LoadPlugins(typeof(MatchTarget.TeamsApi).Assembly);
+        Chainloader.LoadPlugins(typeof(WeaponFramework.WeaponRegistry).Assembly);
         EngineLoop.Step();
     }
 

@@ -121,6 +121,7 @@ public static class PlayerBody
         root.AddComponent<Fighting>();
         root.AddComponent<BlockHandler>();
         root.AddComponent<Standing>();
+        root.AddComponent<SetMovementAbility>();
         Part<Hip>(root, slot, "Hip", 0.9f, 1f);
         GameObject torso = Part<Torso>(root, slot, "Torso", 1.4f, 1f);
         Part<Head>(root, slot, "Head", 2f, 2f);
