@@ -19,7 +19,7 @@ public static class HostScene
         Box("PlatformRight", new Vector3(0, 1, 10), new Vector3(2, 0.5f, 5));
     }
 
-    // The game's weapons in slot order: a pistol and a sword, held by nobody until picked up.
+    // The game's weapons in slot order: a pistol, a sword and a deagle, held by nobody until picked up.
     public static GameObject WeaponSet()
     {
         GameObject set = new GameObject("Weapons");
@@ -34,11 +34,15 @@ public static class HostScene
         pistol.projectile.AddComponent<RayCastForward>().speed = 60f;
         pistol.projectile.AddComponent<ProjectileCollision>().damage = 20f;
         Weapon("Sword", set.transform).cd = 0.5f;
+        Weapon deagle = Weapon("Deagle", set.transform);
+        deagle.isGun = true;
+        deagle.startBullets = 3;
+        deagle.projectile = pistol.projectile;
         set.SetActive(false);
         return set;
     }
 
-    static Weapon Weapon(string name, Transform set)
+    public static Weapon Weapon(string name, Transform set)
     {
         GameObject g = new GameObject(name);
         g.transform.SetParent(set, false);

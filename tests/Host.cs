@@ -15,13 +15,15 @@ using Xunit;
 static class Host
 {
     public static readonly List<string> Log = new List<string>();
+    // Every line of the run, never cleared.
+    public static readonly List<string> AllLog = new List<string>();
     public static Plugin Plugin;
 
     static Host()
     {
         Environment.SetEnvironmentVariable("ENHANCEDBOTS_DEBUG", "1");
         Environment.SetEnvironmentVariable("ENHANCEDBOTS_PERF", "1");
-        ManualLogSource.LogEvent += (level, source, line) => { lock (Log) Log.Add(level + ": " + line); };
+        ManualLogSource.LogEvent += (level, source, line) => { lock (Log) { Log.Add(level + ": " + line); AllLog.Add(line); } };
         SceneManager.Builder = HostScene.Build;
         HostScene.Build("Fight");
         Plugin = (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly).Single();
