@@ -101,6 +101,28 @@ public class FightTests
         Assert.Equal("parry shot", bot.Brain.Mode);
     }
 
+    // Past the blade's tip it holds still, and too close for a step back in time it ducks.
+    [Theory]
+    [InlineData(3.1f, "hold")]
+    [InlineData(2.0f, "duck")]
+    public void AHardBotStepsDucksOrHoldsAgainstAnUnblockableBlade(float gap, string answer)
+    {
+        var (human, bot) = Host.Duel(KeyCode.F9);
+        Controller h = Body(human);
+        h.GetComponent<Fighting>().PickUpWeapon(1);
+        h.GetComponent<Fighting>().weapon.gameObject.AddComponent<PunchForce>().unblockable = true;
+        h.transform.position = new Vector3(0, 0, 6 - gap);
+        EngineLoop.Run(0.5f);
+        System.Func<bool> answered = answer == "hold" ? () => bot.Brain.Mode == "hold off the blade" : () => bot.LeftStick.Y < -0.5f;
+        Assert.False(answered());
+        Assert.True(Host.Within(0.2f, answered, () =>
+        {
+            HostScene.Press(human, InputControlType.RightStickLeft);
+            HostScene.Press(human, InputControlType.RightTrigger);
+        }));
+        Assert.False(bot.LeftTrigger.IsPressed);
+    }
+
     [Fact]
     public void AnUnarmedBotGoesForAWeaponPickup()
     {
@@ -112,6 +134,18 @@ public class FightTests
         Body(bot).GetComponent<Fighting>().PickUpWeapon(1);
         Object.Destroy(Object.FindObjectOfType<WeaponPickUp>().gameObject);
         Assert.True(Host.Within(1f, () => bot.Brain.Mode != "get Sword"));
+    }
+
+    [Fact]
+    public void AFighterWhoseHeadIsGoneKeepsItsLastHeadPosition()
+    {
+        var (human, _) = Host.Duel(KeyCode.F8);
+        Controller h = Body(human);
+        EngineLoop.Step();
+        Vector3 head = h.GetComponentInChildren<Head>().transform.position;
+        Object.Destroy(h.GetComponentInChildren<Head>().gameObject);
+        EngineLoop.Step();
+        Assert.Equal(head, World.Get(h).HeadPos);
     }
 
     [Fact]

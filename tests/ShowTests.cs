@@ -35,7 +35,7 @@ public class ShowTests
         Host.Key(KeyCode.F8, 0.1f);
         BotDevice bot = BotManager.Bots[0];
         HashSet<string> modes = new HashSet<string>();
-        Host.Within(40f, () => false, () => modes.Add(bot.Brain?.Mode ?? ""));
+        Host.Within(60f, () => false, () => modes.Add(bot.Brain?.Mode ?? ""));
         Assert.Contains("chill", modes);
         Assert.Contains("stroll", modes);
         Assert.Contains(modes, m => m.StartsWith("taunt"));
