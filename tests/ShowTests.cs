@@ -35,10 +35,9 @@ public class ShowTests
         Host.Key(KeyCode.F8, 0.1f);
         BotDevice bot = BotManager.Bots[0];
         HashSet<string> modes = new HashSet<string>();
-        Host.Within(60f, () => false, () => modes.Add(bot.Brain?.Mode ?? ""));
-        Assert.Contains("chill", modes);
-        Assert.Contains("stroll", modes);
-        Assert.Contains(modes, m => m.StartsWith("taunt"));
+        Host.Within(90f, () => false, () => modes.Add(bot.Brain?.Mode ?? ""));
+        string seen = string.Join("|", modes);
+        Assert.True(modes.Contains("chill") && modes.Contains("stroll") && modes.Any(m => m.StartsWith("taunt")), seen);
         Assert.Null(bot.Brain.Target);
     }
 

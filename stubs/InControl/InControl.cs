@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace InControl
 {
@@ -25,11 +24,9 @@ namespace InControl
         private float nextValue;
         private ulong pendingTick;
         private bool pendingCommit;
-        private bool lastState;
         public ulong UpdateTick { get; private set; }
         public float Value { get; private set; }
         public bool IsPressed { get; private set; }
-        public bool WasPressed => IsPressed && !lastState;
         public float NextRawValue => nextValue;
         // A value past this counts as pressed.
         public float StateThreshold = 0.5f;
@@ -49,7 +46,6 @@ namespace InControl
         {
             if (!pendingCommit) return;
             pendingCommit = false;
-            lastState = IsPressed;
             Value = nextValue;
             IsPressed = Math.Abs(Value) > StateThreshold;
             UpdateTick = pendingTick;
@@ -111,8 +107,6 @@ namespace InControl
 
         public InputControl GetControl(InputControlType target) => byTarget[(int)target] ?? InputControl.Null;
         public InputControl Action1 => GetControl(InputControlType.Action1);
-        public InputControl Action2 => GetControl(InputControlType.Action2);
-        public InputControl Action3 => GetControl(InputControlType.Action3);
         public InputControl Action4 => GetControl(InputControlType.Action4);
         public InputControl LeftTrigger => GetControl(InputControlType.LeftTrigger);
         public InputControl RightTrigger => GetControl(InputControlType.RightTrigger);
@@ -149,14 +143,12 @@ namespace InControl
         public static bool InvertYAxis;
         public static ulong CurrentTick { get; private set; }
         public static ReadOnlyCollection<InputDevice> Devices => devices.AsReadOnly();
-        public static event Action<InputDevice> OnDeviceAttached, OnDeviceDetached;
 
         public static void AttachDevice(InputDevice d)
         {
             if (d == null || d.IsAttached) return;
             d.IsAttached = true;
             devices.Add(d);
-            OnDeviceAttached?.Invoke(d);
         }
 
         public static void DetachDevice(InputDevice d)
@@ -164,7 +156,6 @@ namespace InControl
             if (d == null || !d.IsAttached) return;
             d.IsAttached = false;
             devices.Remove(d);
-            OnDeviceDetached?.Invoke(d);
         }
 
         internal static void Setup() { IsSetup = true; }
@@ -218,7 +209,6 @@ namespace InControl
         public PlayerAction(string name, PlayerActionSet owner) { Name = name; Owner = owner; owner.Actions.Add(this); }
         public ReadOnlyCollection<BindingSource> Bindings => bindings.AsReadOnly();
         public void AddDefaultBinding(InputControlType control) { bindings.Add(new DeviceBindingSource(control)); }
-        public void AddBinding(BindingSource b) { bindings.Add(b); }
         // The strongest of its bindings on the set's device.
         public float Value
         {
@@ -234,7 +224,6 @@ namespace InControl
         { this.negX = negX; this.posX = posX; this.negY = negY; this.posY = posY; }
         public float X => posX.Value - negX.Value;
         public float Y => posY.Value - negY.Value;
-        public Vector2 Value => new Vector2(X, Y);
     }
 
     public abstract class PlayerActionSet

@@ -29,7 +29,6 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static bool anyKeyDown => down.Count > 0;
     }
 
     public static class Debug

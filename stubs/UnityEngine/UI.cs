@@ -83,7 +83,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction a) { calls.Add(a); }
-        public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke() { foreach (UnityAction a in calls.ToArray()) a(); }
     }
 }
