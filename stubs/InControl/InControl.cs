@@ -29,7 +29,7 @@ namespace InControl
         public bool IsPressed { get; private set; }
         public float NextRawValue => nextValue;
         // A value past this counts as pressed.
-        public float StateThreshold = 0.5f;
+        private const float StateThreshold = 0.5f;
 
         public void UpdateWithValue(float value, ulong tick, float deltaTime)
         {

@@ -33,9 +33,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) { Console.WriteLine(m); }
-        public static void LogWarning(object m) { Console.WriteLine("Warning: " + m); }
-        public static void LogError(object m) { Console.Error.WriteLine("Error: " + m); }
         public static void LogException(Exception e) { EngineLoop.Errors.Add(e); Console.Error.WriteLine(e); }
     }
 

@@ -48,8 +48,6 @@ namespace UnityEngine
         public bool enabled = true;
     }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity, angularVelocity;
@@ -58,10 +56,6 @@ namespace UnityEngine
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public Vector3 worldCenterOfMass => transform.position;
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
-        {
-            velocity += mode == ForceMode.VelocityChange ? f : mode == ForceMode.Impulse ? f / mass : f * Time.fixedDeltaTime / (mode == ForceMode.Acceleration ? 1f : mass);
-        }
     }
 
     public struct RaycastHit
@@ -79,7 +73,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Transform transform => collider != null ? collider.transform : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
     }
 
     public static class Physics

@@ -11,7 +11,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
     }
 
     public static class SceneManager
@@ -26,7 +25,6 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => active;
         public static Scene GetSceneAt(int i) => active;
         public static void LoadScene(string name) { loading = new Scene { name = name }; }
-        public static void LoadScene(int index) { loading = new Scene { name = active.name, buildIndex = index }; }
 
         // At the end of the frame in which LoadScene was called.
         internal static void FinishLoad()

@@ -56,7 +56,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public bool orthographic = true;
         public float orthographicSize = 5f, aspect = 16f / 9f;
         public static Camera main
         {
