@@ -79,9 +79,9 @@ static class Host
     }
 
     // A human on the floor at z = -6, and a bot of the key's skill seated at z = 6.
-    public static (InputDevice human, BotDevice bot) Duel(KeyCode key)
+    public static (InputDevice human, BotDevice bot) Duel(KeyCode key, bool menu = false)
     {
-        Fresh();
+        Fresh(menu);
         InputDevice human = Human();
         Key(key, 0.1f);
         return (human, BotManager.Bots.Last());

@@ -15,10 +15,9 @@ public class ShowTests
     [Fact]
     public void ALobbyBotHitByAPlayerFightsBackThenCalmsDown()
     {
-        Host.Fresh(menu: true);
-        Controller human = Host.PlayerOf(Host.Human());
-        Host.Key(KeyCode.F8, 1f);
-        BotDevice bot = BotManager.Bots[0];
+        var (pad, bot) = Host.Duel(KeyCode.F8, menu: true);
+        Controller human = Host.PlayerOf(pad);
+        EngineLoop.Run(1f);
         Hit(Host.PlayerOf(bot), human);
         Assert.True(Host.Logged(bot.Name + " [medium] was hit by P1 and fights back."));
         EngineLoop.Run(1f);
@@ -30,10 +29,7 @@ public class ShowTests
     [Fact]
     public void LobbyBotsIdleStrollAndTauntWhenLeftAlone()
     {
-        Host.Fresh(menu: true);
-        Host.Human();
-        Host.Key(KeyCode.F8, 0.1f);
-        BotDevice bot = BotManager.Bots[0];
+        var (_, bot) = Host.Duel(KeyCode.F8, menu: true);
         HashSet<string> modes = new HashSet<string>();
         Host.Within(90f, () => false, () => modes.Add(bot.Brain?.Mode ?? ""));
         string seen = string.Join("|", modes);
@@ -44,10 +40,8 @@ public class ShowTests
     [Fact]
     public void BotsLeaveTheirMatesAlone()
     {
-        Host.Fresh(menu: true);
-        Controller human = Host.PlayerOf(Host.Human());
-        Host.Key(KeyCode.F8, 0.1f);
-        BotDevice bot = BotManager.Bots[0];
+        var (pad, bot) = Host.Duel(KeyCode.F8, menu: true);
+        Controller human = Host.PlayerOf(pad);
         try
         {
             TeamsApi.SetTeam(0, 1);
