@@ -19,7 +19,7 @@ namespace EnhancedBots
         /// <summary>Behaviours of its own, which nothing that scans projectiles can see.</summary>
         public bool CustomAttack;
         /// <summary>
-        /// Any Kit other than Stock marks a weapon scored from an Arsenal definition.
+        /// Any Kit other than None marks a weapon scored from an Arsenal definition.
         /// </summary>
         public bool IsArsenal { get { return Kit != ArsenalKit.None; } }
         private void SetRange(float min, float best, float max)
