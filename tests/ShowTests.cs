@@ -150,12 +150,17 @@ public class ShowTests
     }
 
     [Fact]
-    public void DebugLogsHitsOnHardBots()
+    public void DebugLogsHitsAndBulletsOnHardBotsAndTheFrameOrder()
     {
         var (human, bot) = Host.Duel(KeyCode.F9);
-        EngineLoop.Run(1f);
+        EngineLoop.Run(4f);
         Hit(Host.PlayerOf(bot), Host.PlayerOf(human), 12f);
         Assert.Contains(Host.Log, l => l.StartsWith("Info: [hit] ") && l.Contains(" took 12 Punch from P1"));
+        // The game reports a bullet striking the bot's torso.
+        ProjectileCollision bullet = new GameObject("Bullet").AddComponent<ProjectileCollision>();
+        bullet.HitObject(new RaycastHit { collider = Host.PlayerOf(bot).GetComponentInChildren<Torso>().GetComponent<Collider>() });
+        Assert.Contains(Host.Log, l => l.StartsWith("Info: [bullet] at Torso: angle "));
+        Assert.Contains("Frame order: input step #1, first Controller.Update #2, first BlockHandler.Update #3", Host.AllLog);
     }
 
     [Fact]
