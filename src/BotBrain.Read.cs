@@ -893,7 +893,7 @@ namespace EnhancedBots
                 if (Vector3.Angle(forward, span) > 30f) continue;
 
                 // A gun still cooling down only counts while its trigger is held.
-                if (o.Fight.counter > 0.3f && !Pads.Of(o.C).Fire) continue;
+                if (o.Fight.counter < 0.3f && !Pads.Of(o.C).Fire) continue;
                 aim = BlockAimFor(new Threat { Dir = forward.normalized, From = o });
                 return true;
             }

@@ -123,6 +123,30 @@ public class FightTests
         Assert.False(bot.LeftTrigger.IsPressed);
     }
 
+    // A held block faces a ready gun pointed at the bot from close by; a gun still cooling down with
+    // its trigger up does not count, and the block rests facing down.
+    [Theory]
+    [InlineData(1f, true)]
+    [InlineData(0.1f, false)]
+    public void AHeldBlockFacesAReadyGunAtPointBlank(float sinceShot, bool facesGun)
+    {
+        var (human, bot) = Host.Duel(KeyCode.F9);
+        Controller h = Body(human);
+        h.GetComponent<Fighting>().PickUpWeapon(0);
+        h.transform.position = new Vector3(0, 0, 3);
+        BlockHandler block = Body(bot).GetComponent<BlockHandler>();
+        EngineLoop.Run(0.5f);
+        Host.Within(0.1f, () => false, () =>
+        {
+            HostScene.Press(human, InputControlType.RightStickLeft);
+            h.GetComponent<Fighting>().counter = sinceShot;
+            block.isBlocking = true;
+            block.sinceBlockStart = 0.05f;
+        });
+        Assert.Equal("hold parry", bot.Brain.Mode);
+        Assert.True(facesGun ? bot.RightStick.X > 0.5f : bot.RightStick.Y < -0.5f, bot.RightStick.X + " " + bot.RightStick.Y + " " + bot.Brain.Mode);
+    }
+
     [Fact]
     public void AnUnarmedBotGoesForAWeaponPickup()
     {
