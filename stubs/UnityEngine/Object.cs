@@ -144,7 +144,8 @@ namespace UnityEngine
         {
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             GameObject copy = CopyTree(src, map);
-            foreach (Component c in copy.components) Remap(c, map);
+            foreach (Transform t in copy.transform.Walk())
+                foreach (Component c in t.gameObject.components) Remap(c, map);
             copy.transform.SetParent(parent, worldPositionStays);
             copy.AwakeTree();
             return copy;
@@ -178,19 +179,12 @@ namespace UnityEngine
         {
             for (Type t = c.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (f.Name == "<gameObject>k__BackingField" || f.Name == "parentT" || f.Name == "children") continue;
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out Object n)) f.SetValue(c, n);
-                }
-            foreach (Transform child in c is Transform tr ? tr.children : new List<Transform>())
-                foreach (Component cc in child.gameObject.components) Remap(cc, map);
         }
         private void AwakeTree()
         {
             foreach (Transform t in transform.Walk())
-            {
                 foreach (Component c in t.gameObject.components.ToArray()) EngineLoop.Added(c);
-            }
         }
     }
 

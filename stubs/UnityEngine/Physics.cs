@@ -81,7 +81,7 @@ namespace UnityEngine
 
         private static IEnumerable<BoxCollider> Boxes(int mask, QueryTriggerInteraction q)
         {
-            foreach (GameObject g in EngineLoop.objects.ToArray())
+            foreach (GameObject g in EngineLoop.objects)
             {
                 if (g.destroyed || !g.activeInHierarchy || ((mask >> g.layer) & 1) == 0) continue;
                 foreach (Component c in g.components)
