@@ -104,17 +104,23 @@ public static class HostScene
         return g;
     }
 
-    // A gamepad of a human player.
+    // A gamepad of a human player: a control that is not held is let go at each tick.
+    private class Pad : InputDevice
+    {
+        public Pad(string name) : base(name) { }
+        public override void Update(ulong tick, float deltaTime) { foreach (InputControl c in Controls) c.UpdateWithState(false, tick, deltaTime); }
+    }
+
     public static InputDevice Gamepad(string name)
     {
-        InputDevice d = new InputDevice(name);
+        InputDevice d = new Pad(name);
         foreach (InputControlType t in System.Enum.GetValues(typeof(InputControlType)))
             if (t != InputControlType.None) d.AddControl(t, t.ToString());
         InputManager.AttachDevice(d);
         return d;
     }
 
-    // Holds a control of a device down for the next frame.
+    // Holds a control of a pad down for the next frame only.
     public static void Press(InputDevice d, InputControlType control)
     {
         d.GetControl(control).UpdateWithState(true, InputManager.CurrentTick + 1, Time.unscaledDeltaTime);

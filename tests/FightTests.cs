@@ -45,6 +45,27 @@ public class FightTests
             () => me.position = new Vector3(0, 0, Mathf.Max(-3.2f, me.position.z - bot.LeftStick.X * 3f / 60f))));
     }
 
+    // A ghost slab that goes 4.1 s from now: the bot walks off it onto the solid ledge beside it in time.
+    [Fact]
+    public void ABotLeavesAGhostPlatformBeforeItGoes()
+    {
+        var (human, bot) = Host.Duel(KeyCode.F8);
+        HostScene.Box("Ledge", new Vector3(0, 1, -7), new Vector3(2, 2, 6));
+        GameObject slab = HostScene.Box("Slab", new Vector3(0, 1.75f, 0), new Vector3(2, 0.5f, 8));
+        slab.AddComponent<GhostPlatform>().onTime = 1f;
+        Collider ghost = slab.GetComponent<Collider>();
+        Body(human).transform.position = new Vector3(0, 2, -1);
+        Transform me = Body(bot).transform;
+        me.position = new Vector3(0, 2, 1);
+        // The host walks the bot by its stick; past the slab's right end it drops to the floor.
+        Assert.True(Host.Within(5f, () => !ghost.enabled, () =>
+        {
+            float z = me.position.z - bot.LeftStick.X * 6f / 60f;
+            me.position = new Vector3(0, z < 4f && (z < -4f || ghost.enabled) ? 2f : 0f, z);
+        }));
+        Assert.True(Mathf.Abs(me.position.z) > 4f);
+    }
+
     [Fact]
     public void ABotAimsAtAndPunchesAnEnemyInReach()
     {
@@ -145,6 +166,18 @@ public class FightTests
         });
         Assert.Equal("hold parry", bot.Brain.Mode);
         Assert.True(facesGun ? bot.RightStick.X > 0.5f : bot.RightStick.Y < -0.5f, bot.RightStick.X + " " + bot.RightStick.Y + " " + bot.Brain.Mode);
+    }
+
+    // A hard bot punches at a gun held within its reach, once its punch is ready.
+    [Fact]
+    public void AHardBotPunchesAtAGunInReach()
+    {
+        var (human, bot) = Host.Duel(KeyCode.F9);
+        Controller h = Body(human);
+        h.GetComponent<Fighting>().PickUpWeapon(0);
+        h.transform.position = new Vector3(0, 0, 5);
+        HostScene.Press(human, InputControlType.RightStickRight);
+        Assert.True(Host.Within(1f, () => bot.Brain.Mode == "disarm gun" && bot.RightTrigger.IsPressed), bot.Brain.Mode);
     }
 
     [Fact]

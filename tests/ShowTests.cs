@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using EnhancedBots;
 using InControl;
 using MatchTarget;
@@ -150,7 +151,7 @@ public class ShowTests
     }
 
     [Fact]
-    public void DebugLogsHitsAndBulletsOnHardBotsAndTheFrameOrder()
+    public void DebugLogsHitsBulletsAndContactsOnHardBotsAndTheFrameOrder()
     {
         var (human, bot) = Host.Duel(KeyCode.F9);
         EngineLoop.Run(4f);
@@ -158,8 +159,15 @@ public class ShowTests
         Assert.Contains(Host.Log, l => l.StartsWith("Info: [hit] ") && l.Contains(" took 12 Punch from P1"));
         // The game reports a bullet striking the bot's torso.
         ProjectileCollision bullet = new GameObject("Bullet").AddComponent<ProjectileCollision>();
-        bullet.HitObject(new RaycastHit { collider = Host.PlayerOf(bot).GetComponentInChildren<Torso>().GetComponent<Collider>() });
+        Collider torso = Host.PlayerOf(bot).GetComponentInChildren<Torso>().GetComponent<Collider>();
+        bullet.HitObject(new RaycastHit { collider = torso });
         Assert.Contains(Host.Log, l => l.StartsWith("Info: [bullet] at Torso: angle "));
+        // The human's arm, fresh from a punch, strikes the bot's torso.
+        PunchForce arm = Host.PlayerOf(human).GetComponentInChildren<Torso>().gameObject.AddComponent<PunchForce>();
+        Host.PlayerOf(human).GetComponent<Fighting>().sincePunch = 0f;
+        Collision touch = new Collision { collider = torso, relativeVelocity = Vector3.forward * -8f };
+        typeof(PunchForce).GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(arm, new object[] { touch });
+        Assert.Contains(Host.Log, l => l.StartsWith("Info: [contact] Torso on Torso: angle "));
         Assert.Contains("Frame order: input step #1, first Controller.Update #2, first BlockHandler.Update #3", Host.AllLog);
     }
 

@@ -5,7 +5,8 @@ using UnityEngine;
 
 public class KillingFloor : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] void Start() { } }
 
-// Solid for onTime, then gone for offTime, after startAfter.
+// After startAfter: solid for onTime, then fading for 3.1 s before the colliders go, gone until offTime ends,
+// and back 2 s after that. The counter runs from -3 at each turn.
 public class GhostPlatform : MonoBehaviour
 {
     public float onTime = 5f, offTime = 3f, startAfter;
@@ -14,11 +15,11 @@ public class GhostPlatform : MonoBehaviour
 
     void Update()
     {
+        if (startAfter > 0f) { startAfter -= Time.deltaTime; return; }
         counter += Time.deltaTime;
-        if (counter < (isOn ? onTime : offTime)) return;
-        counter = 0f;
-        isOn = !isOn;
-        foreach (Collider c in GetComponentsInChildren<Collider>(true)) c.enabled = isOn;
+        if (counter >= (isOn ? onTime : offTime)) { isOn = !isOn; counter = -3f; }
+        bool solid = isOn ? counter >= -1f : counter < 0.1f;
+        foreach (Collider c in GetComponentsInChildren<Collider>(true)) c.enabled = solid;
     }
 }
 
@@ -76,6 +77,14 @@ public class PunchForce : MonoBehaviour
     public bool unblockable;
     private Fighting fighting;
     private Transform aimDir;
+
+    // The arm's fighter and the body's aim, found when the arm wakes.
+    void Awake()
+    {
+        fighting = GetComponentInParent<Fighting>();
+        AimTarget aim = transform.root.GetComponentInChildren<AimTarget>();
+        if (aim != null) aimDir = aim.transform;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnCollisionEnter(Collision collision) { }

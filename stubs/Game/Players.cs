@@ -202,7 +202,8 @@ public class Fighting : MonoBehaviour
         bulletsLeft = weapon.startBullets;
     }
 
-    void Update() { counter += Time.deltaTime; sincePunch += Time.deltaTime; }
+    // punchCD counts up, and the punch is ready once it is past 0.
+    void Update() { counter += Time.deltaTime; sincePunch += Time.deltaTime; punchCD += Time.deltaTime; }
 }
 
 public class BlockHandler : MonoBehaviour

@@ -18,7 +18,9 @@ namespace UnityEngine
         public virtual string name { get { return objName; } set { objName = value; } }
         public HideFlags hideFlags;
 
-        public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+        private static int lastId;
+        private readonly int id = System.Threading.Interlocked.Increment(ref lastId);
+        public int GetInstanceID() => id;
 
         public static bool operator ==(Object a, Object b)
         {
