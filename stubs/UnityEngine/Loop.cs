@@ -83,11 +83,17 @@ namespace UnityEngine
         // Destroys every object that DontDestroyOnLoad does not keep: a fresh scene for a test.
         public static void Reset()
         {
-            foreach (GameObject g in objects.ToArray()) if (g.transform.parent == null && !g.keep) DestroyNow(g);
+            DestroyScene();
             pendingDestroy.Clear();
             pressNext.Clear();
             Input.down.Clear();
             Errors.Clear();
+        }
+
+        // Destroys every root object that DontDestroyOnLoad does not keep, with its children.
+        internal static void DestroyScene()
+        {
+            foreach (GameObject g in objects.ToArray()) if (g.transform.parent == null && !g.keep) DestroyNow(g);
         }
 
         internal static void Send(MonoBehaviour b, string message)

@@ -19,8 +19,11 @@ namespace UnityEngine
         public HideFlags hideFlags;
 
         private static int lastId;
-        private readonly int id = System.Threading.Interlocked.Increment(ref lastId);
+        private int id = NewId();
+        private static int NewId() => System.Threading.Interlocked.Increment(ref lastId);
         public int GetInstanceID() => id;
+        // A copy is a new object, with an id of its own.
+        internal Object ShallowCopy() { Object k = (Object)MemberwiseClone(); k.id = NewId(); return k; }
 
         public static bool operator ==(Object a, Object b)
         {
@@ -202,7 +205,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        internal object ShallowCopy() => MemberwiseClone();
     }
 
     public class Behaviour : Component

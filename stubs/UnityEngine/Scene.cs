@@ -2,7 +2,6 @@
 // that builds a scene's objects (SceneManager.Builder), and a load replaces every object that
 // DontDestroyOnLoad does not keep.
 using System;
-using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
@@ -32,8 +31,7 @@ namespace UnityEngine.SceneManagement
             if (loading == null) return;
             Scene next = loading.Value;
             loading = null;
-            foreach (GameObject g in EngineLoop.objects.ToArray())
-                if (g.transform.parent == null && !g.keep) EngineLoop.DestroyNow(g);
+            EngineLoop.DestroyScene();
             active = next;
             Builder?.Invoke(next.name);
             sceneLoaded?.Invoke(next, LoadSceneMode.Single);
