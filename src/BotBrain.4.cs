@@ -408,7 +408,7 @@ namespace EnhancedBots
             }
             // Gang up on the human, leave the recorded bot to the recording.
             return !GangUp || skill.Tas || !World.AnyTasAlive
-                || (f.Brain != null && f.Brain.skill.Tas);
+                || f.Brain == null;
         }
 
         // A bots-only stalemate with a flying body: unless another bot already concedes

@@ -229,13 +229,14 @@ namespace EnhancedBots
 
                     Jump();
                     // A jump registered within the last 0.08 s becomes a block-punch jump. seqDir
-                    // carries over into it.
+                    // carries over into it, with no landing spot.
                     if (me.Info.sinceJumped < 0.08f && t > 0.02f)
                     {
                         // Chain into the block + punch + jump combo.
                         seq = Seq.BlockPunchJump;
                         seqStart = Time.time;
                         seqPunched = false;
+                        seqLandZ = float.NaN;
                         return true;
                     }
 

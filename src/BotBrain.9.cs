@@ -598,7 +598,7 @@ namespace EnhancedBots
 
             if (CanTasJump && side != 0f)
             {
-                StartBlockPunchJump(0f, true, me.Pos.z - side * 0.8f);
+                StartBlockPunchJump(0f, true, me.Pos.z + side * 0.8f);
                 return;
             }
             if (CanBigJump)

@@ -490,7 +490,7 @@ namespace EnhancedBots
             // Parts, not just Torso, led a little so the press lands when the body arrives.
             foreach (Fighter d in World.Fighters)
             {
-                if (d == me || d.Alive || d.Torso == null || d.Info == null || !d.Info.isDead || d.C.gameObject.activeInHierarchy == false) continue;
+                if (d == me || d.Alive || d.C == null || d.Torso == null || d.Info == null || !d.Info.isDead || d.C.gameObject.activeInHierarchy == false) continue;
                 if (d.Fight != null && d.Fight.sincePunch < 0.3f) continue;
                 for (int p = 0; p < d.Parts.Length; p++)
                 {

@@ -10,8 +10,8 @@ namespace EnhancedBots
     {
         static float errorAt;
 
-        // Runs ahead of the other prefixes on TakeDamage.
-        [HarmonyPriority(Priority.First)]
+        // Runs after the other prefixes on TakeDamage, so it sees whether one cancelled the hit.
+        [HarmonyPriority(Priority.Last)]
         static void Prefix(HealthHandler __instance, float damage, Controller damager, bool __runOriginal)
         {
             // Hits between teammates, or hits another prefix already cancelled, are ignored.

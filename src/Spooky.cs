@@ -154,7 +154,7 @@ namespace EnhancedBots
                     // The hp each human gets from the pumpkin's movement ability.
                     foreach (Fighter f in World.Fighters)
                     {
-                        SetMovementAbility sma = f.C.GetComponent<SetMovementAbility>();
+                        SetMovementAbility sma = f.C != null ? f.C.GetComponent<SetMovementAbility>() : null;
                         // The index must fit this fighter's abilities list; the first fighter that
                         // has one sets AbilityHp for all.
                         if (sma != null && PumpkinRef.sendTheMovementAbility < sma.abilities.Length)

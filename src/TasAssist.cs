@@ -80,6 +80,8 @@ namespace EnhancedBots
             {
                 logged++;
                 Plugin.Log.LogInfo("Frame order: input step #" + input + ", first Controller.Update #" + controller + ", first BlockHandler.Update #" + block);
+                // Zero keeps the frame's later marks from logging it again.
+                input = 0;
             }
         }
     }

@@ -76,7 +76,7 @@ namespace EnhancedBots
             if (perfOn) { perfWatch.Reset(); perfWatch.Start(); }
             try
             {
-                if (perfOn) perfWorld.Start();
+                if (perfOn) perfWorld.Restart();
                 // The world is refreshed and pads are read before any brain steps, so every bot
                 // this tick sees the same snapshot.
                 World.RefreshOncePerFrame();

@@ -282,7 +282,7 @@ namespace EnhancedBots
             if (byIndex.TryGetValue(index, out cached)) return cached;
             foreach (Fighter f in World.Fighters)
             {
-                Weapons ws = f.C.GetComponentInChildren<Weapons>(true);
+                Weapons ws = f.C != null ? f.C.GetComponentInChildren<Weapons>(true) : null;
                 // The first fighter whose weapon array has a Weapon at this slot answers the call.
                 // Fighters are assumed to share the same array layout.
                 if (ws == null || index < 0 || index >= ws.transform.childCount) continue;

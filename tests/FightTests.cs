@@ -45,6 +45,25 @@ public class FightTests
             () => me.position = new Vector3(0, 0, Mathf.Max(-3.2f, me.position.z - bot.LeftStick.X * 3f / 60f))));
     }
 
+    // A hard bot in the air against the ledge's wall kicks off it, out from the wall: its stick to the left.
+    [Fact]
+    public void AHardBotKicksOffAWallAwayFromIt()
+    {
+        var (human, bot) = Host.Duel(KeyCode.F9);
+        HostScene.Box("Ledge", new Vector3(0, 1.5f, -9), new Vector3(2, 3, 11));
+        Body(human).transform.position = new Vector3(0, 3, -12);
+        Controller me = Body(bot);
+        CharacterInformation info = me.GetComponent<CharacterInformation>();
+        Assert.True(Host.Within(3f, () => bot.Brain.Mode == "block-punch jump" && bot.LeftStick.X < -0.5f, () =>
+        {
+            me.transform.position = new Vector3(0, 1, -3.3f);
+            info.isGrounded = false;
+            info.sinceGrounded = 0.5f;
+            info.sinceWall = 0f;
+            info.wallNormal = Vector3.forward;
+        }));
+    }
+
     // A ghost slab that goes 4.1 s from now: the bot walks off it onto the solid ledge beside it in time.
     [Fact]
     public void ABotLeavesAGhostPlatformBeforeItGoes()
@@ -64,6 +83,15 @@ public class FightTests
             me.position = new Vector3(0, z < 4f && (z < -4f || ghost.enabled) ? 2f : 0f, z);
         }));
         Assert.True(Mathf.Abs(me.position.z) > 4f);
+    }
+
+    // With gang-up on, while a hard bot is alive the medium bot goes for the human, not for the hard bot.
+    [Fact]
+    public void WithGangUpOtherBotsFightTheHumanBesideAHardBot()
+    {
+        var (human, _) = Host.Duel(KeyCode.F9);
+        Host.Key(KeyCode.F8, 1f);
+        Assert.Equal(Body(human), BotManager.Bots[1].Brain.Target.C);
     }
 
     [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The plug-in is loaded once per run, as the loader does, with the testers' logs on; each test gets a fresh scene.
+// The plug-in is loaded once per run, as the loader does, with the testers' logs and gang-up on; each test gets a fresh scene.
 static class Host
 {
     public static readonly List<string> Log = new List<string>();
@@ -23,6 +23,7 @@ static class Host
     {
         Environment.SetEnvironmentVariable("ENHANCEDBOTS_DEBUG", "1");
         Environment.SetEnvironmentVariable("ENHANCEDBOTS_PERF", "1");
+        Environment.SetEnvironmentVariable("ENHANCEDBOTS_GANGUP", "1");
         ManualLogSource.LogEvent += (level, source, line) => { lock (Log) { Log.Add(level + ": " + line); AllLog.Add(line); } };
         SceneManager.Builder = HostScene.Build;
         HostScene.Build("Fight");
