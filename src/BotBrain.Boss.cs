@@ -343,7 +343,7 @@ namespace EnhancedBots
             float dy = at.y - me.HeadPos.y;
             // Within reach on the ground: jump for a pumpkin 0.6 to 3.2 above the head. From 3.2
             // to 6, advanced bots use the block-punch-jump sequence when none is running.
-            if (Mathf.Abs(dz) < DisarmReach && me.Grounded)
+            if (Mathf.Abs(dz) < 1.4f && me.Grounded)
             {
                 if (dy > 0.6f && dy < 3.2f)
                     Jump();
@@ -405,7 +405,7 @@ namespace EnhancedBots
                 to.x = 0f;
                 // An unlocked ghost near the feet (from 2.6 below to 1 above) is picked up by a
                 // hop; hops are spaced at least 0.7 s apart.
-                if (Mathf.Abs(to.z) > ThrowHitRadius || to.y < -2.6f || to.y > 1f)
+                if (Mathf.Abs(to.z) > 1.3f || to.y < -2.6f || to.y > 1f)
                     continue;
                 if (Time.time - ghostHopAt < 0.7f)
                     return;
@@ -438,7 +438,7 @@ namespace EnhancedBots
             // Move away along z; with the pumpkin straight overhead, head to the side of z = 0 the
             // bot already stands on.
             float away = dz > 0.05f ? -Mathf.Sign(to.z) : (me.Pos.z > 0f ? 1f : -1f);
-            if (wantMove * Mathf.Sign(to.z) > 0f || dz < DisarmReach)
+            if (wantMove * Mathf.Sign(to.z) > 0f || dz < 1.4f)
                 wantMove = away;
 
             Vector3 aim = aimSet ? wantAim : me.AimDir;

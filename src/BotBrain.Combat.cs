@@ -90,7 +90,7 @@ namespace EnhancedBots
                 }
             }
 
-            if (!los || distance > w.BestRange * DisarmReach || (dev.Rounds && !lastReachable))
+            if (!los || distance > w.BestRange * 1.4f || (dev.Rounds && !lastReachable))
             {
                 // Flushing starts after 5 s blind while impatient. Repositioning then gives way to
                 // closing in.
@@ -102,7 +102,7 @@ namespace EnhancedBots
                 }
                 if (skill.Tactics && !flush)
                 {
-                    if (MoveToBestSpot(true, Impatient || Showdown ? w.BestRange * ShowtimeSlip : w.BestRange, false))
+                    if (MoveToBestSpot(true, Impatient || Showdown ? w.BestRange * 0.6f : w.BestRange, false))
                     {
                         // a spot can look perfect while the bot can't get there
                         if (Flat(spot, me.Pos) < 1.2f && me.Grounded)
@@ -297,7 +297,7 @@ namespace EnhancedBots
                 // Known charge times get a 0.05 s margin so release never comes a frame early.
                 return held >= this.held.ChargeTime + 0.05f;
             }
-            if (held > ThrowHitRadius)
+            if (held > 1.3f)
             {
                 return true;
             }
@@ -307,7 +307,7 @@ namespace EnhancedBots
             }
             // Falls back to the gun's own charge level, accepting 98% of the scaled maximum to
             // absorb float rounding.
-            return held > ShowtimeSlip && gun.currentCharge >= gun.maxChargeTime * DisarmReach * 0.98f;
+            return held > 0.6f && gun.currentCharge >= gun.maxChargeTime * 1.4f * 0.98f;
         }
 
         // the direction that, after the gun lifts it, still points at the target
@@ -327,7 +327,7 @@ namespace EnhancedBots
             // Explosives aim at the feet, or below them on the ground, so the blast lands. Other
             // shots aim at the head.
             Vector3 aim = w.Explosive
-                ? (t.Grounded ? t.Pos + Vector3.down * ShowtimeSlip : t.Pos)
+                ? (t.Grounded ? t.Pos + Vector3.down * 0.6f : t.Pos)
                 : t.HeadPos;
             Vector3 v = t.Vel;
             v.x = 0f;
@@ -808,10 +808,9 @@ namespace EnhancedBots
 
             bool canBait = t.Weapon == null && !Impatient;
             float r = Random.value;
-            // With ShowtimeSlip between 0.35 and 0.8: below 0.35 Rush, below ShowtimeSlip JumpIn,
-            // below 0.8 Feint, the rest Bait when allowed.
+            // Below 0.35 Rush, below 0.6 JumpIn, below 0.8 Feint, the rest Bait when allowed.
             style = r < 0.35f ? MeleeStyle.Rush
-                : r < ShowtimeSlip ? MeleeStyle.JumpIn
+                : r < 0.6f ? MeleeStyle.JumpIn
                 : r < 0.8f || !canBait ? MeleeStyle.Feint : MeleeStyle.Bait;
             feintStart = -10f;
         }
@@ -825,7 +824,7 @@ namespace EnhancedBots
             float drop = gap.y;
 
             bool holdingGun = me.Weapon != null;
-            float reach = holdingGun ? held.MaxRange : ThrowDuckY;
+            float reach = holdingGun ? held.MaxRange : 1.75f;
 
             // a grounded hammer swings low at a fixed reach
             bool hammerLow = holdingGun && held.Kit == ArsenalKit.Hammer && me.Grounded && t.Grounded && Mathf.Abs(drop) < 1.2f;
@@ -918,7 +917,7 @@ namespace EnhancedBots
 
             if (whiffing || (punish && !guarded))
             {
-                if (distance < reach + DisarmReach)
+                if (distance < reach + 1.4f)
                 {
                     goal = t.Pos;
                     hasGoal = true;
@@ -1002,7 +1001,7 @@ namespace EnhancedBots
                     Mode = "slam";
                 }
 
-                if (!me.Grounded && drop < -0.3f && distance < reach + ShowtimeSlip)
+                if (!me.Grounded && drop < -0.3f && distance < reach + 0.6f)
                 {
                     Aim(gap);
                     if (canSwing)

@@ -9,9 +9,9 @@ namespace EnhancedBots
         // Why juggling is not safe right now, or null.
         string JuggleUnsafe()
         {
-            // While a performance is on, the threshold drops or rises to JuggleBerth; otherwise a
+            // While a performance is on, the threshold drops to 10 hp; otherwise a
             // session needs at least 25 hp.
-            if (me.Hp < (Performing ? JuggleBerth : 25f)) return "low hp";
+            if (me.Hp < (Performing ? 10f : 25f)) return "low hp";
             if (guardThreatAny || guardBlock) return "guard";
             Vector3 jp = jug != null && jug.Torso != null ? jug.Pos : me.Pos;
             foreach (Fighter f in World.Fighters)
@@ -45,12 +45,12 @@ namespace EnhancedBots
                 if (w == null || ThrowRegistry.Live[i].Value == self) continue;
                 Rigidbody rb = w.GetComponent<Rigidbody>();
                 // A sqrMagnitude over 25 means the thrown weapon moves faster than 5 per second.
-                if (rb != null && rb.velocity.sqrMagnitude > 25f && Flat(w.transform.position, me.Pos) < JuggleBerth) return "throw";
+                if (rb != null && rb.velocity.sqrMagnitude > 25f && Flat(w.transform.position, me.Pos) < 10f) return "throw";
             }
             foreach (Vector3 b in World.Bombs) if (Flat(b, me.Pos) < 7f) return "bomb";
             // The hazard and laser checks look 1.1 below our position, where our feet stand.
             Vector3 under = me.Pos + Vector3.down * 1.1f;
-            if (World.BodyHazard(under, ShowtimeSlip) < 2f) return "hazard";
+            if (World.BodyHazard(under, 0.6f) < 2f) return "hazard";
             if (World.AnyMovingLaser && !World.CoveredFromLasers(under)) return "laser";
             return null;
         }
@@ -110,11 +110,11 @@ namespace EnhancedBots
             {
                 float d;
                 // Steps outward in 0.5 steps up to 9, stopping at the first gap, step of more than
-                // ShowtimeSlip, sinking or hazardous spot.
+                // 0.6, sinking or hazardous spot.
                 for (d = 0.5f; d <= 9f; d += 0.5f)
                 {
                     GroundInfo q = World.Probe(new Vector3(0f, level + 1.5f, p.z + side * d), 3f);
-                    if (!q.Found || !q.Safe || q.Sinking || Mathf.Abs(q.Point.y - level) > ShowtimeSlip || q.Hazard < 2.5f) break;
+                    if (!q.Found || !q.Safe || q.Sinking || Mathf.Abs(q.Point.y - level) > 0.6f || q.Hazard < 2.5f) break;
                 }
                 // Backs off the failing step, so d is the last good distance; if even 0.5 fails, d
                 // is 0.
@@ -134,7 +134,7 @@ namespace EnhancedBots
             jug = c;
             jugOn = true;
             jugStart = jugLastHitAt = Time.time;
-            jugUntil = Time.time + UnityEngine.Random.Range(JuggleBerth, 18f);
+            jugUntil = Time.time + UnityEngine.Random.Range(10f, 18f);
             jugHits = 0;
             jugStreaks = 0;
             jugSessionHits = 0;
@@ -191,16 +191,16 @@ namespace EnhancedBots
             if (@unsafe != null) return @unsafe;
             Vector3 b, v;
             BodyCom(jug, out b, out v);
-            // Lost when the body is farther than JuggleBerth along z or more than 20 above the
+            // Lost when the body is farther than 10 along z or more than 20 above the
             // floor.
-            if (Mathf.Abs(b.z - me.Pos.z) > JuggleBerth || b.y - jugFloorY > 20f) return "lost";
+            if (Mathf.Abs(b.z - me.Pos.z) > 10f || b.y - jugFloorY > 20f) return "lost";
             if (!me.Info.isGrounded && !FallLooksSafe()) return "our fall";
             // Where their fall ends must still be on the floor.
             if (!BodyDown(jug))
             {
-                // Predicts where the body lands at floor plus ShowtimeSlip, with one unit of slack
+                // Predicts where the body lands at floor plus 0.6, with one unit of slack
                 // past the zone.
-                float t = FallTime(b, v, jugFloorY + ShowtimeSlip);
+                float t = FallTime(b, v, jugFloorY + 0.6f);
                 float rz = b.z + v.z * t;
                 if (rz < jugMinZ - 1f || rz > jugMaxZ + 1f)
                 {
@@ -312,7 +312,7 @@ namespace EnhancedBots
             if (JuggleEnv == "surfz") home = 8f * Mathf.Sign(jugHomeZ - me.Pos.z + 0.01f);
             // The z part of the aim cancels the gap between wanted and current z speed, scaled by
             // the learned kick; e.g. gap 4 with kick 17 gives 0.2.
-            float under = Mathf.Clamp(0.85f * (home - cv.z) / jugKick, -0.6f, ShowtimeSlip);
+            float under = Mathf.Clamp(0.85f * (home - cv.z) / jugKick, -0.6f, 0.6f);
             Vector3 aim = new Vector3(0f, Mathf.Sqrt(1f - under * under), under);
             MoveJuggle(cp, cv, ourTorso, aim);
 
@@ -337,7 +337,7 @@ namespace EnhancedBots
             bool asking = true;
             bool soon = dN < JuggleReach || dTorso < JuggleReach;
             // Contact only counts while the body is not far below our torso.
-            soon &= cp.y > ourTorso.y - ShowtimeSlip;
+            soon &= cp.y > ourTorso.y - 0.6f;
             if (JugglePractice & descending && Mathf.Min(dN, dTorso) < 2.9f && jugHits > 0)   // what the misses were missing by
                 jugMiss = "ready " + ready + " lined " + lined + " (off " + gap.ToString("0") + ") reach " + dTorso.ToString("0.0") + "/" + dN.ToString("0.0") +
                     " body dz " + (cp.z - ourTorso.z).ToString("0.0") + " dy " + (cp.y - ourTorso.y).ToString("0.0") + " v (" + cv.y.ToString("0.0") + "," + cv.z.ToString("0.0") + ") we " + (me.Info.isGrounded ? "grounded" : "air " + me.Info.sinceGrounded.ToString("0.00"));
@@ -370,9 +370,9 @@ namespace EnhancedBots
             float t = cp.y > shoulderY || cv.y > 0f ? FallTime(cp, cv, shoulderY) : 0f;
             float want = cp.z + cv.z * t;
             push.x = 0f;
-            // Shifts against the push's z part by ThrowHitRadius, so a strike that pushes forward
+            // Shifts against the push's z part by 1.3, so a strike that pushes forward
             // is made from behind.
-            if (push.y > 0.1f) want -= push.z / push.magnitude * ThrowHitRadius;
+            if (push.y > 0.1f) want -= push.z / push.magnitude * 1.3f;
             MoveToward(Mathf.Clamp(want, jugMinZ, jugMaxZ), 0.12f);
         }
 
@@ -403,9 +403,9 @@ namespace EnhancedBots
                 jugCounted = true;
                 jugHoldUntil = 0f;              // a connected strike releases the aim immediately
                 jugMiss = "never came near";
-                // Braking needs a block force of at least ShowtimeSlip, or no enemies left, and
+                // Braking needs a block force of at least 0.6, or no enemies left, and
                 // block time of at least 0.3.
-                if (JuggleBrake && (me.Block.blockForce >= ShowtimeSlip || EnemiesAlive() == 0) && me.BlockClock >= 0.3f)
+                if (JuggleBrake && (me.Block.blockForce >= 0.6f || EnemiesAlive() == 0) && me.BlockClock >= BlockCooldown)
                     jugBrakeUntil = Time.time + 0.1f;
                 bool launch = jugHits == 0;
                 if (launch) { jugAllLaunches++; jugTopY = cp.y - jugFloorY; }

@@ -59,8 +59,8 @@ namespace EnhancedBots
             EndPlay();
             // -18.5 on z is the line between lobby and room side; bots queue on their own side,
             // spaced 1.5 plus 0 to 0.7 by bot number.
-            float side = me.Pos.z < -18.5f ? -1f : 1f;
-            float standZ = -18.5f + side * (1.5f + dev.Number % 3 * 0.35f);
+            float side = me.Pos.z < World.RoomLine ? -1f : 1f;
+            float standZ = World.RoomLine + side * (1.5f + dev.Number % 3 * 0.35f);
             if (Mathf.Abs(me.Pos.z - standZ) > 0.4f)
             {
                 goal = new Vector3(0f, World.Door.y - 1.5f, standZ);
@@ -81,7 +81,7 @@ namespace EnhancedBots
             {
                 return;
             }
-            bool roomSide = me.Pos.z < -18.5f;
+            bool roomSide = me.Pos.z < World.RoomLine;
             // Stops moving toward the room line within about 1.1 of it, from either side.
             if (!roomSide && me.Pos.z < -17.4f && wantMove < 0f)
             {
@@ -98,7 +98,7 @@ namespace EnhancedBots
             if (World.LobbyKnown)
             {
                 // A point on the other side of the room line is never allowed.
-                if (p.z < -18.5f != me.Pos.z < -18.5f)
+                if (p.z < World.RoomLine != me.Pos.z < World.RoomLine)
                 {
                     return false;
                 }
@@ -147,7 +147,7 @@ namespace EnhancedBots
             {
                 return true;
             }
-            if (World.LobbyKnown && DoorDist(me.Pos) < 6f)
+            if (World.LobbyKnown && DoorDist(me.Pos) < DoorKeepAway)
             {
                 // A bot mid-trick is not pulled away from the door until it lands.
                 if (act != Act.Trick || me.Grounded)
@@ -191,7 +191,7 @@ namespace EnhancedBots
 
         private void Play()
         {
-            pace = ShowtimeSlip;
+            pace = 0.6f;
             NoticeDeaths();
             NoticeNewcomers();
             // Tricks have no timeout here; every other act ends at actUntil.
@@ -275,7 +275,7 @@ namespace EnhancedBots
                     hasGoal = true;
                     goalIsPickup = true;
                     // Ducks once within reach, which picks the weapon up.
-                    if (Flat(goal, me.Pos) < DisarmReach)
+                    if (Flat(goal, me.Pos) < 1.4f)
                     {
                         wantDuck = true;
                     }
@@ -300,7 +300,7 @@ namespace EnhancedBots
             float roll = Random.value;
             if (roll < 0.32f && SafeToTaunt())
             {
-                Begin(Act.Taunt, JuggleBerth, null);
+                Begin(Act.Taunt, 10f, null);
                 StartTaunt(PickTaunt());
                 return;
             }
@@ -374,7 +374,7 @@ namespace EnhancedBots
         private void DoCopycat()
         {
             Fighter model = buddy;
-            if (model == null || !model.Alive || model.C.PlayerActions == null || Flat(model.Pos, me.Pos) > JuggleBerth)
+            if (model == null || !model.Alive || model.C.PlayerActions == null || Flat(model.Pos, me.Pos) > 10f)
             {
                 EndPlay();
                 return;
@@ -552,13 +552,13 @@ namespace EnhancedBots
                 {
                     aliveSeen.Add(fighter.C);
                 }
-                else if (aliveSeen.Remove(fighter.C) && fighter.Torso != null && !(Flat(fighter.Pos, me.Pos) > JuggleBerth) && !TeamPlay.Mates(me, fighter))
+                else if (aliveSeen.Remove(fighter.C) && fighter.Torso != null && !(Flat(fighter.Pos, me.Pos) > 10f) && !TeamPlay.Mates(me, fighter))
                 {
                     corpse = fighter.Pos;
                     killAt = Time.time;
                     if (act != Act.Invite && act != Act.Trick && me.Grounded && Random.value < 0.7f)
                     {
-                        Begin(Act.Taunt, JuggleBerth, null);
+                        Begin(Act.Taunt, 10f, null);
                         StartTaunt(Taunt.PointAndLaugh);
                     }
                 }
@@ -574,7 +574,7 @@ namespace EnhancedBots
                 if (fighter.C != null && metSeen.Add(fighter.C) && metInit && fighter != me && fighter.Brain == null
                     && act != Act.Invite && act != Act.Trick && me.Grounded && SafeToTaunt())
                 {
-                    Begin(Act.Taunt, JuggleBerth, fighter);
+                    Begin(Act.Taunt, 10f, fighter);
                     StartTaunt(Taunt.Wave);
                 }
             }
@@ -705,7 +705,7 @@ namespace EnhancedBots
             {
                 wantDuck = true;
                 // Idle on a belt: ducks and walks against its z direction.
-                wantMove = -Mathf.Sign(ground.Belt.z) * ShowtimeSlip;
+                wantMove = -Mathf.Sign(ground.Belt.z) * 0.6f;
             }
             return false;
         }
@@ -728,10 +728,10 @@ namespace EnhancedBots
             {
                 for (int up = 0; up <= 1; up++)
                 {
-                    // Probes three lanes (back, stay, forward by DisarmReach) at two heights,
+                    // Probes three lanes (back, stay, forward by 1.4) at two heights,
                     // shifted by a quarter second of current z velocity so the check leads the
                     // bot's drift.
-                    Vector3 probe = feet + new Vector3(0f, up * 1.6f, side * DisarmReach) + new Vector3(0f, 0f, me.Vel.z * 0.25f);
+                    Vector3 probe = feet + new Vector3(0f, up * 1.6f, side * 1.4f) + new Vector3(0f, 0f, me.Vel.z * 0.25f);
                     float clearance = World.BodyHazard(probe, 0.8f);
                     // A side lane over unsafe ground is penalised by 2 so the bot does not dodge
                     // off a ledge unless that lane is much clearer.
@@ -822,13 +822,13 @@ namespace EnhancedBots
                     continue;
                 }
                 // Seconds until the object reaches this fighter at its current speed, e.g. 6 units
-                // at 12 per second is 0.5 s; compared against ShowtimeSlip below.
+                // at 12 per second is 0.5 s; compared against 0.6 below.
                 float arrival = toMe.magnitude / speed;
                 // Perpendicular part of toMe against the object's path: how close it would pass.
                 // Example: toMe (0,0,5), velocity (0,0,10) gives miss 0; toMe (0,3,4), velocity
                 // (0,0,10) gives miss (0,3,0), length 3.
                 Vector3 miss = toMe - velocity * (Vector3.Dot(toMe, velocity) / (speed * speed));
-                if (arrival > ShowtimeSlip || miss.magnitude > ThrowHitRadius
+                if (arrival > 0.6f || miss.magnitude > ThrowHitRadius
                     || body.transform.root.GetComponent<Controller>() != null
                     || body.GetComponent<RayCastForward>() != null)
                 {
@@ -1010,15 +1010,15 @@ namespace EnhancedBots
             aim.Normalize();
             Vector3 start = me.Pos;
             RaycastHit hit;
-            // Dash length is cut short at the first hit, backed off by ShowtimeSlip; with no hit
+            // Dash length is cut short at the first hit, backed off by 0.6; with no hit
             // the full Dash length is used. Example: Dash 6, hit at 4 gives reach 4 minus
-            // ShowtimeSlip.
-            float reach = World.Cast(start, aim, dash + ShowtimeSlip, out hit) ? Mathf.Max(0f, hit.distance - ShowtimeSlip) : dash;
+            // 0.6.
+            float reach = World.Cast(start, aim, dash + 0.6f, out hit) ? Mathf.Max(0f, hit.distance - 0.6f) : dash;
             // Four evenly spaced samples along the dash at foot height; any near hazard vetoes the
             // swing.
             for (int step = 1; step <= 4; step++)
             {
-                if (World.BodyHazard(start + aim * (reach * step / 4f) + Vector3.down * 1.1f, 0f) < ShowtimeSlip)
+                if (World.BodyHazard(start + aim * (reach * step / 4f) + Vector3.down * 1.1f, 0f) < 0.6f)
                 {
                     return false;
                 }

@@ -143,9 +143,9 @@ namespace EnhancedBots
 
             Vector3 feet = me.Pos + new Vector3(0f, 0.5f, dir * 0.9f);
             // The probe sits just below the feet one step ahead. Any hazard closer than
-            // ShowtimeSlip there makes the step count as lethal, whatever ground is found.
+            // 0.6 there makes the step count as lethal, whatever ground is found.
             bool lethal = World.BodyHazard(me.Pos + new Vector3(0f, -1.1f, dir * 0.9f), 0.5f)
-                < ShowtimeSlip;
+                < 0.6f;
 
             // A step ahead with ground directly below needs no action.
             if (!lethal && World.Ground(feet, 6f, out _, out bool directly) && directly) return;
@@ -169,7 +169,7 @@ namespace EnhancedBots
 
             float reach = skill.Tas && !dev.Rounds && me.Weapon == null ? 9f : 6.5f;
             // Landing spots are tried nearest first, so the shortest safe gap is the one taken.
-            for (float gap = 1.6f; gap <= reach; gap += ShowtimeSlip)
+            for (float gap = 1.6f; gap <= reach; gap += 0.6f)
             {
                 Vector3 spot = me.Pos + new Vector3(0f, 1.2f, dir * gap);
                 if (!World.SafeGround(spot, 4f)) continue;
@@ -182,7 +182,7 @@ namespace EnhancedBots
                 // Past the reach of a plain jump, block-jump and land a little beyond the spot.
                 if (gap > 3.2f)
                 {
-                    StartBlockPunchJump(dir, false, spot.z + dir * ShowtimeSlip);
+                    StartBlockPunchJump(dir, false, spot.z + dir * 0.6f);
                 }
                 else
                 {
@@ -205,7 +205,7 @@ namespace EnhancedBots
             if (Mathf.Abs(vz) < 3.5f) return;
 
             // Only on the ground, and not right after a jump.
-            if (!me.Grounded || me.Info.sinceJumped < ShowtimeSlip) return;
+            if (!me.Grounded || me.Info.sinceJumped < 0.6f) return;
 
             float toward = Mathf.Sign(vz);
             // Still pushing along the slide, that is where it means to go.
@@ -217,9 +217,9 @@ namespace EnhancedBots
             if (hasGoal && goal.y < me.Pos.y - 2f && Mathf.Sign(goal.z - me.Pos.z) == toward) return;
 
             // Look further ahead the faster it goes.
-            float ahead = Mathf.Min(4f, Mathf.Abs(vz) * 0.3f + ShowtimeSlip);
+            float ahead = Mathf.Min(4f, Mathf.Abs(vz) * 0.3f + 0.6f);
             // The small 0.01 slack keeps the last step from being skipped by float rounding.
-            for (float g = ShowtimeSlip; g <= ahead + 0.01f; g += ShowtimeSlip)
+            for (float g = 0.6f; g <= ahead + 0.01f; g += 0.6f)
             {
                 if (World.SafeGround(me.Pos + new Vector3(0f, 0.5f, toward * g), 6f)) continue;
 
@@ -410,7 +410,7 @@ namespace EnhancedBots
                 if (me.Grounded)
                 {
                     // A jump is only used where the link needed one.
-                    bool risingAhead = yGap > ShowtimeSlip;
+                    bool risingAhead = yGap > 0.6f;
                     bool wallAhead = World.Cast(me.Pos + Vector3.up * 0.1f,
                         new Vector3(0f, 0f, Mathf.Sign(zGap)), 0.9f, out _);
 
@@ -419,7 +419,7 @@ namespace EnhancedBots
                         me.Pos + new Vector3(0f, 0.5f, Mathf.Sign(zGap) * 0.9f), 3f);
 
                     // Jump at a rise that is close, walled or over a gap, or when the floor ends.
-                    if ((risingAhead && (Mathf.Abs(zGap) < ThrowHitRadius || wallAhead || dropAhead))
+                    if ((risingAhead && (Mathf.Abs(zGap) < 1.3f || wallAhead || dropAhead))
                         || (!risingAhead && dropAhead))
                     {
                         // A jump link becomes a block-jump when it is a big-jump or TAS link, or
@@ -664,7 +664,7 @@ namespace EnhancedBots
                 // 0.78 to 0.42. Melee starts at 0.2, gains 0.03 a second, and stops growing at
                 // 0.75 before the pride factor.
                 float chance = showtimeShot
-                    ? 0.6f * (1.3f - pride * 0.6f)
+                    ? ShowtimeSlip * (1.3f - pride * 0.6f)
                     : Mathf.Min(0.75f, 0.2f + (Time.time - showdownSince) * 0.03f) * (1.3f - pride * 0.6f);
                 slipping = UnityEngine.Random.value < chance;
             }
@@ -751,7 +751,7 @@ namespace EnhancedBots
                 // Away from the target in a rally, up in the air, or at the target.
                 Fighter t = Target;
                 UnityEngine.Vector3 toss = rallyThrow && t != null
-                    ? new UnityEngine.Vector3(0f, ShowtimeSlip, -UnityEngine.Mathf.Sign(t.Pos.z - me.Pos.z))
+                    ? new UnityEngine.Vector3(0f, 0.6f, -UnityEngine.Mathf.Sign(t.Pos.z - me.Pos.z))
                     : sdTossUp || t == null
                         ? new UnityEngine.Vector3(0f, 1f, 0.15f * UnityEngine.Mathf.Sign(me.Pos.z))
                         : t.Pos - me.HeadPos;
@@ -789,7 +789,7 @@ namespace EnhancedBots
             if (UnityEngine.Vector3.Angle(me.AimDir, f.HeadPos - me.HeadPos) > 4f)
             {
                 // Give up for a while when lining it up takes too long.
-                if (UnityEngine.Time.time - sdAimFrom > ShowtimeSlip)
+                if (UnityEngine.Time.time - sdAimFrom > 0.6f)
                 {
                     sdAimFrom = UnityEngine.Time.time;
                 }
@@ -855,7 +855,7 @@ namespace EnhancedBots
             }
 
             // The setup only starts after six seconds of showdown.
-            if (showdownSince < 0f || Time.time - showdownSince < 6f) return false;
+            if (showdownSince < 0f || Time.time - showdownSince < ShowtimeAfter) return false;
 
             if (showtimeFrom < 0f)
             {
@@ -863,7 +863,7 @@ namespace EnhancedBots
                 Plugin.Log.LogInfo($"{dev.Name} [{skill.Name}] showtime: lining up a top-tier kill on P{t.Slot + 1} with {w.Name}");
             }
             // After 7 seconds of trying it gives up for 10 seconds.
-            if (Time.time - showtimeFrom > 7f)
+            if (Time.time - showtimeFrom > ShowtimeGiveUp)
             {
                 showtimeFrom = -1f;
                 showtimeOffUntil = Time.time + 10f;

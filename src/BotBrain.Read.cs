@@ -82,7 +82,7 @@ namespace EnhancedBots
             // Stuck on the ground for too long: try the other way, and jump in between.
             if (Mathf.Abs(me.Vel.z) > 1f || !me.Grounded) concedeMovedAt = Time.time;
             else if (Time.time - concedeMovedAt > 3f) { concedeDir = -concedeDir; concedeMovedAt = Time.time; }
-            else if (Time.time - concedeMovedAt > ShowtimeSlip) Jump();
+            else if (Time.time - concedeMovedAt > 0.6f) Jump();
 
             // Returning true tells the caller this tick's movement is already decided.
             wantMove = concedeDir;
@@ -234,7 +234,7 @@ namespace EnhancedBots
             AimAt(t.HeadPos);
             Mode = "wait out the camper";
             // No taunting under fire, in the air or next to a hazard.
-            if (standoff || !me.Grounded || World.BodyHazard(me.Pos + Vector3.down * 1.1f, ShowtimeSlip) < 2f) { taunt = Taunt.None; return; }
+            if (standoff || !me.Grounded || World.BodyHazard(me.Pos + Vector3.down * 1.1f, 0.6f) < 2f) { taunt = Taunt.None; return; }
             if (taunt != Taunt.None)
             {
                 if (Time.time < tauntUntil) { DoTaunt(Time.time - tauntStart); return; }
@@ -244,9 +244,9 @@ namespace EnhancedBots
                 // Waits 1.5 to 4 seconds, picked at random, before the next taunt.
                 camperTauntAt = Time.time + Random.Range(1.5f, 4f);
             }
-            // Taunts only while block force is above ShowtimeSlip, so one never starts with an
+            // Taunts only while block force is above 0.6, so one never starts with an
             // empty block.
-            if (Time.time >= camperTauntAt && me.Block.blockForce > ShowtimeSlip)
+            if (Time.time >= camperTauntAt && me.Block.blockForce > 0.6f)
             {
                 Taunt[] searching = { Taunt.PointAndLaugh, Taunt.Wave, Taunt.Floss, Taunt.Spin, Taunt.Dab, Taunt.Shadowbox };
                 StartTaunt(searching[Random.Range(0, searching.Length)]);
@@ -479,7 +479,7 @@ namespace EnhancedBots
             if (skill.Tas && !dev.Rounds && !Target.HasGun && Flat(Target.Pos, me.Pos) < 7f) return;
             // Empty-handed against a close gunman: stay on the attack rather than
             // get shot while backing off.
-            if (skill.Tas && !dev.Rounds && Target.HasGun && me.Weapon == null && Flat(Target.Pos, me.Pos) < JuggleBerth) return;
+            if (skill.Tas && !dev.Rounds && Target.HasGun && me.Weapon == null && Flat(Target.Pos, me.Pos) < 10f) return;
             var mine = Power(me);
             var theirs = Power(Target);
             // Count only bots that are actually fighting us right now. A Vulture bot
@@ -739,7 +739,7 @@ namespace EnhancedBots
             var win = me.BlockClock;
             var holding = block.isBlocking;
             // The time left in a 0.3-second block window.
-            var heldFor = holding ? 0.3f - block.sinceBlockStart : 0f;
+            var heldFor = holding ? BlockWindow - block.sinceBlockStart : 0f;
 
             guardThreatAny = bullet.Any;
             guardThreatMelee = bullet.Melee;
@@ -759,7 +759,7 @@ namespace EnhancedBots
                     guardMode = bullet.Melee ? "parry swing" : "parry shot";
                 }
                 // Fresh window, and the threat lands before it lapses.
-                else if (canBlock && !holding && win + dt >= 0.3f && bullet.T < PressLead(bullet, dt))
+                else if (canBlock && !holding && win + dt >= BlockCooldown && bullet.T < PressLead(bullet, dt))
                 {
                     guardBlock = true;
                     guardAim = aimPoint;
@@ -773,9 +773,9 @@ namespace EnhancedBots
                 }
                 // Not stamina-ready but the threat lands after the wind-up - queue
                 // the press now, or the block sits rejected until the threat is gone.
-                else if (canBlock && !holding && win < 0.3f && bullet.T >= 0.3f - win)
+                else if (canBlock && !holding && win < BlockCooldown && bullet.T >= BlockCooldown - win)
                 {
-                    if (bullet.T < 0.3f - win + PressLead(bullet, dt))
+                    if (bullet.T < BlockCooldown - win + PressLead(bullet, dt))
                     {
                         guardBlock = true;
                         guardAim = aimPoint;
@@ -810,14 +810,14 @@ namespace EnhancedBots
             // Keep an early block held while the threat is still due, or while an
             // enemy is close enough to hit.
             if (!guardBlock && !guardRelease && holding && noGun
-                && Time.time < guardDue && block.sinceBlockStart < 0.3f)
+                && Time.time < guardDue && block.sinceBlockStart < BlockWindow)
             {
                 guardBlock = true;
                 guardAim = guardLastAim;
                 guardMode = "hold parry";
             }
             if (!guardBlock && !guardRelease && holding && noGun
-                && block.sinceBlockStart < 0.3f - Time.fixedDeltaTime * 0.5f
+                && block.sinceBlockStart < BlockWindow - Time.fixedDeltaTime * 0.5f
                 && ThreatNearby())
             {
                 guardBlock = true;

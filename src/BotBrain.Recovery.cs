@@ -16,10 +16,10 @@ namespace EnhancedBots
                 return;
             if (skill.Tactics && !fromWall && World.HazardOverhead(me.HeadPos, dir * 4f))
                 return;
-            // Outside ShowtimeSlip, a jump pointing away from the goal is refused. Wall jumps and
+            // More than 0.6 from the goal, a jump pointing away from it is refused. Wall jumps and
             // calls with an explicit landing spot skip this check.
             if (!fromWall && float.IsNaN(landZ) && hasGoal
-                && Mathf.Abs(goal.z - me.Pos.z) > ShowtimeSlip && Mathf.Sign(goal.z - me.Pos.z) != Mathf.Sign(dir))
+                && Mathf.Abs(goal.z - me.Pos.z) > 0.6f && Mathf.Sign(goal.z - me.Pos.z) != Mathf.Sign(dir))
                 return;
             if (Time.time < bpjQuietUntil)
                 return;
@@ -278,7 +278,7 @@ namespace EnhancedBots
                     if (pk != null)
                     {
                         MoveToward(pk.transform.position.z, 0.1f);
-                        if (Flat(pk.transform.position, me.Pos) < DisarmReach)
+                        if (Flat(pk.transform.position, me.Pos) < 1.4f)
                             wantDuck = true;
                         // Ground is probed 0.9 ahead in the move direction. If there is none, the
                         // reload is dropped rather than stepping off an edge to reach a pickup.
@@ -317,9 +317,9 @@ namespace EnhancedBots
             // Already on a floor: land on it, not whatever the prediction traced from
             // last frame's air position.
             Vector3 p0 = me.Pos; p0.x = 0;
-            // This allows only a non-hazard floor sloped under 60° within JuggleReach, and only
+            // This allows only a non-hazard floor sloped under 60° within 1.9, and only
             // while upward speed is below 4. A bot still rising fast keeps recovering.
-            if (me.ComVel.y < 4f && World.Cast(p0, Vector3.down, JuggleReach, out RaycastHit g0)
+            if (me.ComVel.y < 4f && World.Cast(p0, Vector3.down, 1.9f, out RaycastHit g0)
                 && g0.normal.y > 0.5f && !World.IsHazard(g0.collider))
             {
                 tasRecovering = false;
@@ -486,8 +486,8 @@ namespace EnhancedBots
                 MoveToward(spotZ, 0.05f);
             else
             {
-                int k = World.SpotNear(p, JuggleBerth);
-                // With no spot found, the order of fallbacks is: a nav spot within JuggleBerth,
+                int k = World.SpotNear(p, 10f);
+                // With no spot found, the order of fallbacks is: a nav spot within 10,
                 // then the nearest wall within 8, then any nav spot within 40. Spots within 0.3
                 // are left alone.
                 float wside = k >= 0 && k < World.NavSpots.Length ? 0f : NearestWallSide(p, 8f);
@@ -566,7 +566,7 @@ namespace EnhancedBots
                 StartThrowHop(side);
             else if (me.Weapon == null && skill.Advanced)
             {
-                bool wall = side != 0f && World.Cast(me.Pos, new Vector3(0, 0, side), DisarmReach, out _);
+                bool wall = side != 0f && World.Cast(me.Pos, new Vector3(0, 0, side), 1.4f, out _);
                 Aim(skill.Tas && wall ? Vector3.up : new Vector3(0, 1f, side * 0.8f));
                 FireOnce();
             }
@@ -604,7 +604,7 @@ namespace EnhancedBots
             side = AroundCeiling(side);
             bool falling = info.sinceJumped > 0.3f && info.sinceFallen > 0f;
             bool touched = info.sinceGrounded < 0.2f;
-            bool blocking = me.Block.isBlocking || me.BlockClock >= 0.3f && me.Fight.counter >= 0f;
+            bool blocking = me.Block.isBlocking || me.BlockClock >= BlockCooldown && me.Fight.counter >= 0f;
             wantMove = side;
             if (touched && falling && info.sinceGrounded < 0.14f && blocking && info.sinceFallen > 0f)
             {
@@ -660,8 +660,8 @@ namespace EnhancedBots
                 float dy = at.y - feet.y;
                 float dz = at.z - feet.z;
                 // Allowed |dz| widens with depth as 1.2 - 0.7 * dy, so 1.2 level with the feet and
-                // 4.0 at dy = -4. Pickups above ShowtimeSlip or more than 6 below are ignored.
-                if (dy > ShowtimeSlip || dy < -6f || Mathf.Abs(dz) > 1.2f - dy * 0.7f)
+                // 4.0 at dy = -4. Pickups above 0.6 or more than 6 below are ignored.
+                if (dy > 0.6f || dy < -6f || Mathf.Abs(dz) > 1.2f - dy * 0.7f)
                     continue;
                 // Pickups more than 1.5 away on the side opposite the landing are skipped.
                 if (side != 0f && Mathf.Abs(dz) > 1.5f && Mathf.Sign(dz) != side)
@@ -761,7 +761,7 @@ namespace EnhancedBots
                     if (hit.normal.y < 0.5f)
                         return 0;
                     bool ok = !World.IsHazard(hit.collider) && hit.point.y > World.KillFloorY + 1f
-                        && World.BodyHazard(hit.point, 0.3f) > ShowtimeSlip;
+                        && World.BodyHazard(hit.point, 0.3f) > 0.6f;
                     return ok ? 1 : -1;
                 }
                 if (next.y < World.KillFloorY)
@@ -805,7 +805,7 @@ namespace EnhancedBots
                     if (hit.normal.y < 0.5f)
                         return 0;
                     bool ok = !World.IsHazard(hit.collider) && hit.point.y > World.KillFloorY + 1f
-                        && World.BodyHazard(hit.point, 0.3f) > ShowtimeSlip;
+                        && World.BodyHazard(hit.point, 0.3f) > 0.6f;
                     if (TasHitLog.On)
                         landWhy = hit.collider.name + (World.IsHazard(hit.collider) ? " (hazard tag)" : "") + " at " + hit.point.ToString("0.0")
                             + " haz " + World.BodyHazard(hit.point, 0.3f).ToString("0.0");

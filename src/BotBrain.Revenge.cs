@@ -14,7 +14,7 @@ namespace EnhancedBots
             if (by == null || by == self || dev == null || !Lobby) return;
             // Already held grudges only renew their timer and do not retarget again.
             bool provoke = !Holds(by);
-            grudges[by] = Time.time + 8f;       // anyone who hits us is the target for a while
+            grudges[by] = Time.time + GrudgeSeconds;       // anyone who hits us is the target for a while
             lastActionAt = Time.time;              // a spat counts as doing something
             if (!provoke) return;
             // Zero forces a retarget next time it is checked.

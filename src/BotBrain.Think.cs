@@ -113,7 +113,7 @@ namespace EnhancedBots
             if (Time.time >= nextPause && me.Grounded)
             {
                 // The lapse starts only on the ground, so a bot never freezes mid-jump.
-                pauseEnd = Time.time + skill.PauseLength * UnityEngine.Random.Range(ShowtimeSlip, DisarmReach);
+                pauseEnd = Time.time + skill.PauseLength * UnityEngine.Random.Range(0.6f, 1.4f);
                 // The next lapse counts from this one's end, spread 0.5 to 1.5 times PauseEvery.
                 // Example: PauseEvery 20 gives 10 to 30 s.
                 nextPause = pauseEnd + skill.PauseEvery * UnityEngine.Random.Range(0.5f, 1.5f);
@@ -136,7 +136,7 @@ namespace EnhancedBots
             // names the cause.
             string pit = World.HazardKindNear(foot + Vector3.up * 0.25f, 0.8f)
                          ?? World.HazardKindNear(foot + Vector3.up * 1.1f, 0.8f)
-                         ?? World.HazardKindNear(foot + Vector3.up * JuggleReach, 0.8f);
+                         ?? World.HazardKindNear(foot + Vector3.up * 1.9f, 0.8f);
             if (pit != null)
                 attacker = pit + (me.C.damager && me.C.damager != self ? " after a hit from P" + (me.C.damager.playerID + 1) : "");
             else if (me.C.damager && me.C.damager != self)
@@ -505,8 +505,8 @@ namespace EnhancedBots
             }
 
             Vector3 to = want.HeadPos - me.HeadPos; to.x = 0f;
-            // Stuck means farther than JuggleReach yet moving under 1.5 m/s.
-            bool stuck = to.magnitude > JuggleReach && me.ComVel.magnitude < 1.5f;
+            // Stuck means farther than 1.9 yet moving under 1.5 m/s.
+            bool stuck = to.magnitude > 1.9f && me.ComVel.magnitude < 1.5f;
             if (!stuck) flyStuckSince = -1f;
             else if (flyStuckSince < 0f) flyStuckSince = Time.time;
             // Direct beats detour whenever the straight line is what we already
@@ -543,7 +543,7 @@ namespace EnhancedBots
         {
             p.x = 0f;
             // Flight goals stay between -9 and 6 in height.
-            p.y = Mathf.Clamp(p.y, -9f, 6f);
+            p.y = Mathf.Clamp(p.y, FlyBottom, FlyTop);
             return p;
         }
 
@@ -666,7 +666,7 @@ namespace EnhancedBots
                 // 2) plus the 2-point stickiness. So usable permanent ground beats a ghost slab
                 // unless its penalties are large.
                 float score = 50f - time * 3f;
-                if (s.Hazard < 1.5f) score -= JuggleBerth;
+                if (s.Hazard < 1.5f) score -= 10f;
                 if (s.EdgeL || s.EdgeR) score -= 3f;
                 if (score <= best) continue;
                 best = score;

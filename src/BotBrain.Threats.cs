@@ -27,8 +27,8 @@ namespace EnhancedBots
             Vector3 toShot = t.From.HeadPos - me.HeadPos;
             toShot.x = 0f;
             // The turn allowed is at least 12 degrees, otherwise 40 per unit of block force; a
-            // block force of 0.5 gives 20 degrees before ShowtimeSlip scales it.
-            float power = Mathf.Max(12f, me.Block.blockForce * 40f) * ShowtimeSlip;
+            // block force of 0.5 gives 20 degrees before the 0.6 scale.
+            float power = Mathf.Max(12f, me.Block.blockForce * 40f) * 0.6f;
             // A falling shot is aimed at where it will be once it has crossed the distance.
             if (RallyShowdown && t.Speed > 1f)
             {
@@ -36,7 +36,7 @@ namespace EnhancedBots
                 // which GravF and GravA lift the aim point along the drop curve.
                 float tt = toShot.magnitude / t.Speed;
                 toShot.y += t.GravF * tt + 0.5f * t.GravA * tt * tt;
-                // This branch replaces the ShowtimeSlip scale with a fixed 0.85.
+                // This branch replaces that 0.6 scale with a fixed 0.85.
                 power = Mathf.Max(12f, me.Block.blockForce * 40f) * 0.85f;
             }
             // The wanted turn is clamped to plus or minus power, so a shooter far off the reverse
@@ -147,7 +147,7 @@ namespace EnhancedBots
                 {
                     // Lifts only if the block is already up or its clock has run 0.3 s, the same
                     // 0.3 s that CanParry reads as a parry.
-                    if (me.Block.isBlocking || me.BlockClock >= 0.3f) { guardLift = true; how += "+lift"; }
+                    if (me.Block.isBlocking || me.BlockClock >= BlockCooldown) { guardLift = true; how += "+lift"; }
                 }
             }
             if (TasHitLog.On && Time.time > throwLogAt)
@@ -396,7 +396,7 @@ namespace EnhancedBots
             int ray = Mathf.Min(40, Mathf.CeilToInt(horizon / step),
                 Mathf.CeilToInt((Mathf.Max(0f, along) + 3f) / Mathf.Max(0.01f, move)) + 1);
             Rigidbody[] parts = me.Parts;
-            // Airborne, the body is assumed to fall by JuggleBerth times t squared.
+            // Airborne, the body is assumed to fall by 10 times t squared.
             bool jug = !me.Grounded;
             Vector3 prev = p;
             for (int n = 1; n <= ray; n++)
@@ -415,7 +415,7 @@ namespace EnhancedBots
                         Rigidbody b = parts[i]; if (b == null) continue;
                         Vector3 v = b.velocity; v.x = 0f;
                         Vector3 bc = b.position + v * tt; bc.x = 0f;
-                        if (jug) bc.y -= JuggleBerth * tt * tt; // airborne: the body falls
+                        if (jug) bc.y -= 10f * tt * tt; // airborne: the body falls
                         Vector3 rel = bc - prev;
                         float a = Mathf.Clamp(Vector3.Dot(rel, w), 0f, seg);
                         if ((rel - w * a).magnitude >= PartRadius) continue;
@@ -570,13 +570,13 @@ namespace EnhancedBots
         {
             if (t == null || t.Weapon != null || t.Fight.counter < 0f || t.Info.sinceFallen <= 0f) return false;
             // An active block parries only in its first 0.3 s.
-            if (t.Block.isBlocking) return t.Block.sinceBlockStart + contact < 0.3f;
+            if (t.Block.isBlocking) return t.Block.sinceBlockStart + contact < BlockWindow;
             PadState pad = Pads.Of(t.C);
             float clock = t.BlockClock;
-            if (pad.Block) return clock + contact >= 0.3f;
+            if (pad.Block) return clock + contact >= BlockCooldown;
             // Other bots count as blocking once their clock reaches 0.3 s, as if their button were
             // held.
-            return t.Brain != null && t.Brain.skill.Tas && clock + contact >= 0.3f;
+            return t.Brain != null && t.Brain.skill.Tas && clock + contact >= BlockCooldown;
         }
 
         internal static bool WouldClash(Fighter t, float contact)
@@ -617,7 +617,7 @@ namespace EnhancedBots
             if (!safe || Time.time < nextTauntAt || Time.time < tauntRollAt) return false;
             tauntRollAt = Time.time + 1f;
             // Rolled at most once a second.
-            if (Random.value >= (Performing ? ShowtimeSlip : 0.3f)) return false;
+            if (Random.value >= (Performing ? 0.6f : 0.3f)) return false;
             Taunt[] pool = Time.time - killAt < 20f && Flat(corpse, me.Pos) < 3.5f && World.SafeGround(corpse + Vector3.up, 4f)
                 ? IdleTauntsWithBody : IdleTaunts;
             StartTaunt(pool[Random.Range(0, pool.Length)]);
@@ -703,7 +703,7 @@ namespace EnhancedBots
                 for (float d = 0.8f; d <= 2.4f && clear; d += 0.8f)
                 {
                     Vector3 at = me.Pos + new Vector3(0f, 0.3f, dir * d);
-                    clear = World.SafeGround(at, 3f) && Allowed(at + Vector3.down * DisarmReach);
+                    clear = World.SafeGround(at, 3f) && Allowed(at + Vector3.down * 1.4f);
                 }
                 if (clear)
                 {

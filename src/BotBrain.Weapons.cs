@@ -95,9 +95,9 @@ namespace EnhancedBots
                     {
                         // Close targets get a flat drop. Farther ones get a raised lob so the mine
                         // lands nearer them.
-                        Vector3 aim = d < 4f ? new Vector3(0, 0, tside) : new Vector3(0, ShowtimeSlip, tside * 0.8f);
+                        Vector3 aim = d < 4f ? new Vector3(0, 0, tside) : new Vector3(0, 0.6f, tside * 0.8f);
                         Aim(aim);
-                        if (Vector3.Angle(me.AimDir, aim) < JuggleBerth) { FireOnce(); kitPlacedAt = Time.time; KitLog("lays a mine"); }
+                        if (Vector3.Angle(me.AimDir, aim) < 10f) { FireOnce(); kitPlacedAt = Time.time; KitLog("lays a mine"); }
                         SetMode("mine ", wi.Name); return true;
                     }
                     return MeleeDump(t, d);
@@ -111,7 +111,7 @@ namespace EnhancedBots
                         && Mathf.Abs(threat.Pos.y - me.Pos.y) < 4f)
                     {
                         float tside = Mathf.Sign(threat.Pos.z - me.Pos.z);
-                        if (World.SafeGround(me.Pos + new Vector3(0f, 0.5f, tside * ThrowHitRadius), 2f))
+                        if (World.SafeGround(me.Pos + new Vector3(0f, 0.5f, tside * 1.3f), 2f))
                         {
                             Aim(new Vector3(0, 0, tside));
                             if (Mathf.Sign(me.AimDir.z) == tside)
@@ -129,7 +129,7 @@ namespace EnhancedBots
                         && gravTarget != null && gravTarget.Alive)
                     {
                         Vector3 muzG = Muzzle() + me.AimDir * 1.6f;
-                        bool snatched = Flat(gravTarget.Pos, muzG) < DisarmReach;
+                        bool snatched = Flat(gravTarget.Pos, muzG) < 1.4f;
                         Vector3 dirG;
                         if (snatched)
                         {
@@ -244,7 +244,7 @@ namespace EnhancedBots
                 Mode = "punish the blade"; return true;
             }
             // Beyond tip reach plus a margin, there is nothing to space against.
-            if (d > tipReach + ShowtimeSlip) return false;
+            if (d > tipReach + 0.6f) return false;
             float away = Mathf.Sign(me.Pos.z - t.Pos.z);
             if (World.SafeGround(me.Pos + new Vector3(0, 0.5f, away * 1.2f), 6f))
             { hasGoal = false; wantMove = d < tipReach + 0.3f ? away : 0f; }
@@ -317,7 +317,7 @@ namespace EnhancedBots
                 Vector3 to = me.Pos - e.Pos; to.x = 0f;
                 // Reach grows with the enemy's speed toward us. At a closing speed of 5 it adds 1
                 // unit.
-                float reach = (e.Weapon == null ? JuggleReach : WeaponInfo.Of(e.Weapon).MaxRange + 0.3f)
+                float reach = (e.Weapon == null ? 1.9f : WeaponInfo.Of(e.Weapon).MaxRange + 0.3f)
                     + Mathf.Max(0f, Vector3.Dot(e.Vel, to.normalized)) * 0.2f;
                 if (to.magnitude > reach) continue;
                 if (Vector3.Angle(e.AimDir, to) > 55f) continue;
@@ -391,7 +391,7 @@ namespace EnhancedBots
         float Judgement(int id)
         {
             uint h = (uint)(id * 73856093 ^ dev.Number * 19349663);
-            return ((float)(h % 2001) / Hitscan) - 1f;
+            return ((float)(h % 2001) / 1000f) - 1f;
         }
 
         static bool Incoming(Shot s, Vector3 point, float radius)
@@ -477,7 +477,7 @@ namespace EnhancedBots
             if (!throwRollOk) return false;
             // Against other bots, a throw is sometimes skipped and the roll is cancelled for the
             // rest of the second.
-            if (BotsOnlyLevel > 0 && t.Brain != null && UnityEngine.Random.value < ShowtimeSlip)
+            if (BotsOnlyLevel > 0 && t.Brain != null && UnityEngine.Random.value < 0.6f)
             { throwRolledAt = Time.time; throwRollOk = false; return false; }
             if (ThrowAt(t, finishing) && Time.time - throwLoggedAt > 1f)
             {
@@ -534,7 +534,7 @@ namespace EnhancedBots
             if (me.HasGun && me.Bullets > 1 && !held.Explosive && World.IceInTheWay(Muzzle(), goal, out Vector3 iceHit))
             {
                 // Shoots only ice that is close, not far below, and not under our own feet.
-                if (Flat(iceHit, me.Pos) < JuggleBerth && iceHit.y > me.Pos.y - ShowtimeSlip && !World.IceUnder(me.Pos, iceHit))
+                if (Flat(iceHit, me.Pos) < 10f && iceHit.y > me.Pos.y - 0.6f && !World.IceUnder(me.Pos, iceHit))
                 {
                     Vector3 dirI = iceHit - Muzzle(); dirI.x = 0f;
                     Aim(dirI);
@@ -563,7 +563,7 @@ namespace EnhancedBots
                 Vector3 rel = f.Pos - me.Pos;
                 // An enemy standing between us and the pickup on the same level is jumped over
                 // with a punch.
-                if (Mathf.Sign(rel.z) == side && Mathf.Abs(rel.z) < DisarmReach && Mathf.Abs(rel.y) < 1.2f && me.Grounded)
+                if (Mathf.Sign(rel.z) == side && Mathf.Abs(rel.z) < 1.4f && Mathf.Abs(rel.y) < 1.2f && me.Grounded)
                 { StartBlockPunchJump(side, false, float.NaN); break; }
             }
 

@@ -546,7 +546,7 @@ namespace EnhancedBots
         {
             // Explosives aim at the feet of a grounded target, Stun and Pearl at the body,
             // everything else at the head.
-            Vector3 goal = w.Explosive ? (t.Grounded ? t.Pos + Vector3.down * ShowtimeSlip : t.Pos) : w.Kit == ArsenalKit.Stun || w.Kit == ArsenalKit.Pearl ? t.Pos : t.HeadPos;
+            Vector3 goal = w.Explosive ? (t.Grounded ? t.Pos + Vector3.down * 0.6f : t.Pos) : w.Kit == ArsenalKit.Stun || w.Kit == ArsenalKit.Pearl ? t.Pos : t.HeadPos;
             Vector3 tv = t.Vel;
             tv.x = 0f;
             if (t.Grounded)
@@ -563,14 +563,14 @@ namespace EnhancedBots
             // point, so each pass uses the previous flight.
             for (int i = 0; i < 2; i++)
             {
-                // Lead time is capped at 1 s (MaxLead's value) so long flights do not extrapolate
+                // Lead time is capped at MaxLead, 1 s, so long flights do not extrapolate
                 // far.
-                tgtUse = goal + tv * Mathf.Min(flight, 1f) * lead;
+                tgtUse = goal + tv * Mathf.Min(flight, MaxLead) * lead;
                 if (!t.Grounded)
                 {
                     // An airborne target is assumed to fall with acceleration 10, but never more
                     // than 6 below the unled aim point.
-                    tgtUse.y = Mathf.Max(tgtUse.y - JuggleBerth * Mathf.Min(flight, 1f) * Mathf.Min(flight, 1f) * 0.5f, goal.y - 6f);
+                    tgtUse.y = Mathf.Max(tgtUse.y - 10f * Mathf.Min(flight, 1f) * Mathf.Min(flight, 1f) * 0.5f, goal.y - 6f);
                 }
 
                 reach = KitSolve(w, muzzle, tgtUse, out aim, out flight, out deg);
@@ -647,9 +647,9 @@ namespace EnhancedBots
                         KitFire(w);
                         gravGrabAt = Time.time;
                         gravTarget = t;
-                        // A cooldown of ShowtimeSlip seconds keeps the grab from being re-fired
+                        // A cooldown of 0.6 seconds keeps the grab from being re-fired
                         // every frame.
-                        gravNextAt = Time.time + ShowtimeSlip;
+                        gravNextAt = Time.time + 0.6f;
                     }
 
                     return true;
@@ -704,7 +704,7 @@ namespace EnhancedBots
                     // Angle tolerance is the angle a hit margin subtends at the target distance,
                     // never under 1°. Example: blast radius 3 gives margin 0.9, at distance 10
                     // about 5.1°.
-                    float tol = Mathf.Max(1f, Mathf.Atan2(w.Explosive ? Mathf.Max(0.5f, w.BlastRadius * 0.3f) : w.Kit == ArsenalKit.Stun ? ShowtimeSlip : 0.25f, Mathf.Max(dist, 0.5f)) * Mathf.Rad2Deg);
+                    float tol = Mathf.Max(1f, Mathf.Atan2(w.Explosive ? Mathf.Max(0.5f, w.BlastRadius * 0.3f) : w.Kit == ArsenalKit.Stun ? 0.6f : 0.25f, Mathf.Max(dist, 0.5f)) * Mathf.Rad2Deg);
                     if (w.Spread > 0.05f)
                     {
                         tol *= 1.5f;

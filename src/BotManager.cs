@@ -114,10 +114,10 @@ namespace EnhancedBots
                 RebuildBots();
             }
             TickRebuild(ch);
-            if (Input.GetKeyDown(KeyCode.F7)) AddBot(Skill.Easy);
-            if (Input.GetKeyDown(KeyCode.F8)) AddBot(Skill.Medium);
-            if (Input.GetKeyDown(KeyCode.F9)) AddBot(Skill.Hard);
-            if (Input.GetKeyDown(KeyCode.F6) && Bots.Count > 0) RemoveBot(Bots[Bots.Count - 1]);
+            if (Input.GetKeyDown(Plugin.EasyKey)) AddBot(Skill.Easy);
+            if (Input.GetKeyDown(Plugin.MediumKey)) AddBot(Skill.Medium);
+            if (Input.GetKeyDown(Plugin.HardKey)) AddBot(Skill.Hard);
+            if (Input.GetKeyDown(Plugin.RemoveKey) && Bots.Count > 0) RemoveBot(Bots[Bots.Count - 1]);
 
             // Room is made first, so a bot removed this frame is not pushed back in by KeepJoined.
             MakeRoomForHumans(ch);

@@ -22,7 +22,7 @@ namespace EnhancedBots
         static readonly AccessTools.FieldRef<CodeStateAnimation, float> baseY = AccessTools.FieldRefAccess<CodeStateAnimation, float>("baseY");
 
         const float Width = 134, Height = 80, RowY = 0.891f, Margin = 12;
-        const float WordSize = 36, BotSize = 55, DimAlpha = 45f / 100f;
+        const float WordSize = 36, BotSize = 55, DimAlpha = 0.45f;
         /// <summary>
         /// The PauseManager.Start postfix sets this and the next LateUpdate consumes it, so each
         /// new pause menu is built once.

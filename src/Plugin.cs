@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace EnhancedBots
 {
-    [BepInPlugin(Guid, "Enhanced Bots", Version)]
+    [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "stickfight.enhancedbots";

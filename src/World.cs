@@ -322,7 +322,7 @@ namespace EnhancedBots {
             for (int i = 0; i < buildSpots.Length; i++) buildEdges[i] = new List<NavEdge>();
             buildRow = 0; buildCol = 0; buildMs = 0; buildFrames = 0;
             // With no graph yet, the first build gets a larger budget per frame.
-            ContinueBuild(NavSpots.Length == 0 ? 3 : 1d);
+            ContinueBuild(NavSpots.Length == 0 ? 3 : BuildBudgetMs);
         }
         // The graph is built a slice per frame: every pair of spots is looked at,
         // and the work can stop in the middle of a row and resume next frame.
@@ -874,9 +874,9 @@ namespace EnhancedBots {
             var belt = ci.Belt;
             if (belt != null) { var f = belt.transform.forward; f.x = 0; g.Belt = f.normalized; }
             g.Hazard = BodyHazard(h.point, 0.6f);
-            // Safe ground must be at least 1 above the kill floor and further than one scan step,
-            // 0.8, from any hazard at shin, torso and head.
-            g.Safe = !IsHazard(col) && !going && h.point.y > KillFloorY + 1f && g.Hazard > ScanStep;
+            // Safe ground must be at least 1 above the kill floor and further than 0.8 from any
+            // hazard at shin, torso and head.
+            g.Safe = !IsHazard(col) && !going && h.point.y > KillFloorY + 1f && g.Hazard > 0.8f;
             return g;
         }
         // Whether no moving laser has a clear line to any of three heights above
@@ -886,7 +886,7 @@ namespace EnhancedBots {
                 if (!h.IsSegment || !h.Moving) continue;
                 for (int level = 0; level < 3; level++) {
                     // The three heights are 0.25, 1.05 and 1.85 above the feet.
-                    var p = feet + Vector3.up * (0.25f + level * ScanStep);
+                    var p = feet + Vector3.up * (0.25f + level * 0.8f);
                     if (Vector3.Distance(h.A, p) < 50 && LineClear(h.A, p)) return false;
                 }
             }
@@ -899,7 +899,7 @@ namespace EnhancedBots {
             foreach (var h in Hazards) {
                 if (!h.IsSegment || !h.Moving) continue;
                 for (int level = 0; level < 3; level++) {
-                    var p = feet + Vector3.up * (0.25f + level * ScanStep);
+                    var p = feet + Vector3.up * (0.25f + level * 0.8f);
                     if (!LineClear(h.A, p)) continue;
                     if (Mathf.Abs(h.AngVel) > 8) {
                         // An arc: in degrees about the horizontal, against a line of its
@@ -957,7 +957,7 @@ namespace EnhancedBots {
                 scanCols = Mathf.FloorToInt((z1 - z0) / ScanStep + 0.001f) + 1;
                 scanCol = 0; ledgeIdx = 0; scanSpots.Clear();
             }
-            double budget = Spots.Count == 0 ? 3 : 1;
+            double budget = Spots.Count == 0 ? 3 : ScanBudgetMs;
             scanWatch.Reset(); scanWatch.Start();
             float top = scanTop;
             while (scanCol < scanCols) {
