@@ -1,5 +1,3 @@
-using Object = UnityEngine.Object;
-
 namespace EnhancedBots
 {
     // The flight mode is not a character property: it is every living fighter,

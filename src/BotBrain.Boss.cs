@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Random = UnityEngine.Random;
-using Object = UnityEngine.Object;
 
 namespace EnhancedBots
 {
@@ -781,7 +780,7 @@ namespace EnhancedBots
                 Shot shot = World.Shots[n];
                 // Own shots, shots whose mask skips this fighter's layer, and near-still shots
                 // cannot hurt it in the next second.
-                if ((Object)shot.Shooter == self || (shot.Mask & myLayer) == 0 || shot.Speed < 0.5f)
+                if (shot.Shooter == self || (shot.Mask & myLayer) == 0 || shot.Speed < 0.5f)
                     continue;
                 Vector3 from = shot.Pos;
                 from.x = 0f;

@@ -227,8 +227,8 @@ namespace EnhancedBots
             float tipReach = WeaponInfo.Of(t.Weapon).MaxRange + 0.9f;
             float recov = t.Weapon.cd - t.Fight.counter;
             bool sweeping = t.Fight.isSwinging && t.Fight.sincePunch < 0.22f;
-            Rigidbody wrb = ((Component)t.Weapon).GetComponent<Rigidbody>();
-            Vector3 tipDir = ((wrb != null) ? wrb.worldCenterOfMass : ((Component)t.Weapon).transform.position) - me.HeadPos;
+            Rigidbody wrb = t.Weapon.GetComponent<Rigidbody>();
+            Vector3 tipDir = ((wrb != null) ? wrb.worldCenterOfMass : t.Weapon.transform.position) - me.HeadPos;
             tipDir.x = 0f;
 
             if (tipDir.magnitude < DisarmReach + 0.7f && canSwing && me.Weapon == null)
@@ -391,7 +391,7 @@ namespace EnhancedBots
         float Judgement(int id)
         {
             uint h = (uint)(id * 73856093 ^ dev.Number * 19349663);
-            return ((float)(h % 2001) / 1000f) - 1f;
+            return (h % 2001) / 1000f - 1f;
         }
 
         static bool Incoming(Shot s, Vector3 point, float radius)

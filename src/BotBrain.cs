@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using WeaponFramework;
-using Object = UnityEngine.Object;
 
 namespace EnhancedBots
 {

@@ -30,7 +30,7 @@ namespace EnhancedBots
             // Without both refs the controls keep their old tick state.
             if (pendingTick == null || pendingCommit == null) return;
             object[] zero = new object[] { (ulong)0 };
-            foreach (InputControl c in Controls) ResetTick(c as OneAxisInputControl, zero);
+            foreach (InputControl c in Controls) ResetTick(c, zero);
             // Stick and D-pad sub-controls are separate from Controls and also carry tick state.
             foreach (TwoAxisInputControl two in new[] { LeftStick, RightStick, DPad })
             {
@@ -181,7 +181,7 @@ namespace EnhancedBots
 
         private void Set(InputControlType t, float v, ulong tick, float dt)
         {
-            ((OneAxisInputControl)GetControl(t)).UpdateWithValue(v, tick, dt);
+            GetControl(t).UpdateWithValue(v, tick, dt);
         }
     }
 }

@@ -429,8 +429,8 @@ namespace EnhancedBots
             for (int i = 0; i < 4; i++)
             {
                 Navigation n = buttons[i].navigation;
-                Selectable left = i == 0 ? above : (Selectable)buttons[i - 1];
-                Selectable right = i < 3 ? (Selectable)buttons[i + 1] : null;
+                Selectable left = i == 0 ? above : buttons[i - 1];
+                Selectable right = i < 3 ? buttons[i + 1] : null;
                 // Buttons chain left to right. The first button's Left and every Down lead to the
                 // origin main button, and Up is cleared. Each is written only when it differs.
                 if (n.mode != Navigation.Mode.Explicit || n.selectOnLeft != left || n.selectOnRight != right || n.selectOnDown != above || n.selectOnUp != null)

@@ -198,7 +198,7 @@ namespace EnhancedBots
                     if (c == null || c.IsNull) continue;
                     // NextRawValue gives this tick's raw device value, whereas Value is used only
                     // when that property is absent.
-                    v = nextRaw != null ? nextRaw((OneAxisInputControl)c) : ((OneAxisInputControl)c).Value;
+                    v = nextRaw != null ? nextRaw(c) : c.Value;
                 }
                 else
                 {

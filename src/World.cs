@@ -975,10 +975,9 @@ namespace EnhancedBots {
                     scanSpots.Add(new Spot { Pos = h.point, Stable = g.Stable, Safe = g.Safe && !g.Sinking, Col = c,
                         LaserSafe = !AnyMovingLaser || CoveredFromLasers(h.point), Hazard = g.Hazard });
                 }
-                var now = scanWatch.Elapsed;
                 // A column is always finished before the budget is checked, so a column is never
                 // split across frames.
-                if (now.TotalMilliseconds > budget) return; // continue next frame
+                if (scanWatch.Elapsed.TotalMilliseconds > budget) return; // continue next frame
             }
             while (ledgeIdx < scanSpots.Count) {
                 int i = ledgeIdx++;
@@ -986,8 +985,7 @@ namespace EnhancedBots {
                 s0.EdgeL = !GroundBeside(scanSpots, i, -1);
                 s0.EdgeR = !GroundBeside(scanSpots, i, 1);
                 scanSpots[i] = s0;
-                var now = scanWatch.Elapsed;
-                if (now.TotalMilliseconds > budget) return;
+                if (scanWatch.Elapsed.TotalMilliseconds > budget) return;
             }
             scanCol = -1;
             // Publish from the scratch list so anything already handed the old one keeps it.
