@@ -4,7 +4,7 @@ namespace EnhancedBots
 {
     internal partial class BotBrain : MonoBehaviour  // revenge
     {
-        // ---- Showtime: revenge ----
+        // ---- revenge ----
 
         static bool Lobby { get { return GameManager.stillInMenu && !MatchmakingHandler.IsNetworkMatch; } }
 
